@@ -1,0 +1,38 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Media.Imaging;
+
+namespace WPFExplorer
+{
+    /// <summary>
+    /// Writes a JPEG copy of filename to saveTo, scaled to 1024 px wide, or at natural size when
+    /// narrower. If the shell reports no dimensions this throws. If loadImage returns null,
+    /// BitmapFrame.Create fails. An existing file at saveTo is overwritten.
+    /// </summary>
+    class ImageResizerUtils
+    {
+
+        public static void Resize(String filename, String saveTo){
+            int h = 1024;
+            int h2 = h;
+            Microsoft.WindowsAPICodePack.Shell.ShellObject shellObj = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(filename);
+            String dims = shellObj.Properties.GetProperty<String>(shellObj.Properties.System.Image.Dimensions.PropertyKey).Value.Trim(new char[] { '\u202A', '\u202C' });
+            int iof = dims.IndexOf('x');
+            int w = int.Parse(dims.Substring(0, iof - 1));
+            int hs = int.Parse(dims.Substring(iof + 2));
+            shellObj.Dispose();
+            // The width-1024 rule matches the cache's screen size. The decoded height follows the
+            // aspect ratio.
+            if (w > 0 && w < h)
+                h2 = 0;
+
+            BitmapSource result = ImageCacheManager.loadImage(filename, h2, 0);
+            JpegBitmapEncoder encoder = new JpegBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(result));
+            System.IO.FileStream outFileStream = System.IO.File.Create(@saveTo);
+            encoder.Save(outFileStream);
+            outFileStream.Close();
+        }
+    }
+}

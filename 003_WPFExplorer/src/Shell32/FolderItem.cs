@@ -1,0 +1,20 @@
+using System;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace Shell32
+{
+    /// <summary>
+    /// COM Shell automation item; InvokeVerb runs a shell verb on it, and the verb argument may be
+    /// left out.
+    /// </summary>
+    [ComImport, TypeIdentifier, DefaultMember("Name"), Guid("FAC32C80-CBE4-11CE-8350-444553540000")]
+    public interface FolderItem
+    {
+        [DispId(0x60020010), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
+        void InvokeVerb([In, Optional, MarshalAs(UnmanagedType.Struct)] object vVerb);
+        [DispId(0)]
+        string Name { [DispId(0), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)] [return: MarshalAs(UnmanagedType.BStr)] get; [DispId(0), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)] [param: In, MarshalAs(UnmanagedType.BStr)] set; }
+    }
+}
