@@ -413,7 +413,7 @@ namespace WPFExplorer
                 {
                     int max = list.Count;
                     // get random img
-                    max = new Random().Next(0, max - 1);
+                    max = new Random().Next(0, max);
                     fvm = list[max];
                     list.Remove(fvm);
                 }

@@ -1,5 +1,6 @@
 using Microsoft.WindowsAPICodePack.Shell;
 using NativeOp;
+using SetupImmersiveExplorer;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -1463,8 +1464,6 @@ namespace WPFExplorer
                 Height = oldPos.Height*0.8;
                 needsResize = false;
             }
-            Width = 1024;
-            Height = 600;
         }
 
         /// <summary>
@@ -4049,15 +4048,15 @@ namespace WPFExplorer
             tabMgr.MarkAllTabsRefresh();
         }
         /// <summary>
-        /// List view always scrolls vertically. The panel orientation is refreshed when the stored
-        /// preference differs from the cached value.
+        /// List view always scrolls vertically. The panel orientation is refreshed when the effective
+        /// orientation differs from the cached value.
         /// </summary>
         public bool verticalScrolling
         {
             get
             {
                 bool verticalScrolling2 = listView || _verticalScrolling;
-                if ((_verticalScrolling != _cachedverticalScrolling))
+                if ((verticalScrolling2 != _cachedverticalScrolling))
                 {
                     _cachedverticalScrolling = verticalScrolling2;
                     if (currentTabLbFiles.panel != null)

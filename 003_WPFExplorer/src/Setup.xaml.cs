@@ -1,3 +1,4 @@
+using SetupImmersiveExplorer;
 using System;
 using System.IO;
 using System.Threading;
@@ -290,7 +291,7 @@ namespace WPFExplorer
             if (isUninstalling)
                 return;
 
-            String installDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\shellapp.example";
+            String installDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\product-site.example";
             Directory.CreateDirectory(installDir + "\\shortcuts");
             SetupUtils.FileCopy(SetupUtils.StartShortcut, installDir + "\\shortcuts\\Immersive Explorer.lnk");
             if (cbPinToTaskbar.IsChecked.Value)
@@ -364,7 +365,7 @@ namespace WPFExplorer
             if (cbRun.IsChecked.Value)
             {
                 try { 
-                    System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\shellapp.example" + @"\Immersive Explorer.exe");
+                    System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\product-site.example" + @"\Immersive Explorer.exe");
                     psi.UseShellExecute = false;
                     System.Diagnostics.Process.Start(psi);
                 }
