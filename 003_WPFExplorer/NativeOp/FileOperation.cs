@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace NativeOp
+{
+    /// <summary>
+    /// Queues deletes, copies, moves and renames of files and folders (folders with their
+    /// contents) and carries them out in order in PerformOperations. The first failure throws
+    /// (an IOException for an existing target or a missing source) and the operations after it
+    /// are not done. Disposing drops what was not performed.
+    /// </summary>
+    public class FileOperation : IDisposable
+    {
+        private readonly List<Action> operations = new List<Action>();
+
+        /// <summary>
+        /// Throws FileNotFoundException when no file or folder has that path.
+        /// </summary>
+        public static ShellItem CreateShellItemObject(string path)
+        {
+            string full = Path.GetFullPath(path);
+            if (!File.Exists(full) && !Directory.Exists(full))
+                throw new FileNotFoundException("The file or folder does not exist.", path);
+            return new ShellItem(full);
+        }
+
+        /// <summary>
+        /// Sends the items to the recycle bin, or deletes them outright when permanent.
+        /// </summary>
+        public void DeleteItems(EnumShellItems items, bool permanent)
+        {
+            foreach (ShellItem item in items.items.ToArray())
+                operations.Add(() =>
+                {
+                    if (!permanent)
+                        RecycleBin.Send(item.Path);
+                    else if (Directory.Exists(item.Path))
+                        Directory.Delete(item.Path, true);
+                    else if (File.Exists(item.Path))
+                        File.Delete(item.Path);
+                    else
+                        throw new FileNotFoundException("The file or folder does not exist.", item.Path);
+                });
+        }
+
+        public void CopyItems(EnumShellItems items, string destination)
+        {
+            foreach (ShellItem item in items.items.ToArray())
+                operations.Add(() => Copy(item.Path, Path.Combine(destination, Path.GetFileName(item.Path))));
+        }
+
+        /// <summary>
+        /// Moves within a volume by renaming; across volumes by copying, then deleting the source.
+        /// </summary>
+        public void MoveItems(EnumShellItems items, string destination)
+        {
+            foreach (ShellItem item in items.items.ToArray())
+                operations.Add(() =>
+                {
+                    string target = Path.Combine(destination, Path.GetFileName(item.Path));
+                    if (!string.Equals(Path.GetPathRoot(item.Path), Path.GetPathRoot(Path.GetFullPath(target)), StringComparison.OrdinalIgnoreCase))
+                    {
+                        Copy(item.Path, target);
+                        if (Directory.Exists(item.Path))
+                            Directory.Delete(item.Path, true);
+                        else
+                            File.Delete(item.Path);
+                    }
+                    else if (Directory.Exists(item.Path))
+                        Directory.Move(item.Path, target);
+                    else
+                        File.Move(item.Path, target);
+                });
+        }
+
+        /// <summary>
+        /// Gives the file or folder a new name in the same folder.
+        /// </summary>
+        public void RenameItem(string path, string newName)
+        {
+            operations.Add(() =>
+            {
+                string target = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), newName);
+                if (Directory.Exists(path))
+                    Directory.Move(path, target);
+                else
+                    File.Move(path, target);
+            });
+        }
+
+        public void PerformOperations()
+        {
+            Action[] queued = operations.ToArray();
+            operations.Clear();
+            foreach (Action operation in queued)
+                operation();
+        }
+
+        public void Dispose()
+        {
+            operations.Clear();
+        }
+
+        /// <summary>
+        /// Copies a file, or a folder with everything in it; an existing target is not overwritten.
+        /// </summary>
+        private static void Copy(string source, string target)
+        {
+            if (File.Exists(source))
+            {
+                File.Copy(source, target);
+                return;
+            }
+            string fullTarget = Path.GetFullPath(target);
+            if (!Directory.Exists(source))
+                throw new DirectoryNotFoundException("The folder does not exist: " + source);
+            if (Directory.Exists(fullTarget) || File.Exists(fullTarget))
+                throw new IOException("The destination already exists: " + fullTarget);
+            if (fullTarget.StartsWith(source.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                throw new IOException("The destination folder is inside the source folder.");
+            Directory.CreateDirectory(fullTarget);
+            foreach (string entry in Directory.GetFileSystemEntries(source))
+                Copy(entry, Path.Combine(fullTarget, Path.GetFileName(entry)));
+        }
+    }
+}
