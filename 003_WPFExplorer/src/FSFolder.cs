@@ -1,4 +1,3 @@
-using Microsoft.WindowsAPICodePack.Controls;
 using System;
 using System.Windows;
 using Microsoft.WindowsAPICodePack.Shell;

@@ -412,7 +412,7 @@ namespace WPFExplorer
             }
             else
             {
-                MessageBox.Show("The folder \"" + step.folder + "\" no longer exists.", "", MessageBoxButton.OK, MessageBoxImage.Warning);
+                System.Windows.MessageBox.Show("The folder \"" + step.folder + "\" no longer exists.", "", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -440,7 +440,7 @@ namespace WPFExplorer
             }
             else
             {
-                MessageBox.Show("The folder \"" + step.folder + "\" no longer exists.", "", MessageBoxButton.OK, MessageBoxImage.Warning);
+                System.Windows.MessageBox.Show("The folder \"" + step.folder + "\" no longer exists.", "", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -537,11 +537,11 @@ namespace WPFExplorer
             {
                 DirectoryInfo di = new DirectoryInfo(d);
                 
-                // A hidden folder shows only when visibility is not Hidden. When it is
+                // A hidden folder shows only when visibility is not None. When it is
                 // HiddenVisible, hidden reparse points and hidden System folders still stay out.
                 // Because isHiddenFolder also counts reparse points, a non-hidden junction is
                 // treated the same as a hidden folder here.
-                if (!isHiddenFolder(di) || (FSNavigator.mp.currentHiddenFilesVisibility != HiddenFilesVisibility.Hidden && (FSNavigator.mp.currentHiddenFilesVisibility != HiddenFilesVisibility.HiddenVisible || (((di.Attributes & FileAttributes.ReparsePoint) != FileAttributes.ReparsePoint && (di.Attributes & FileAttributes.System) != FileAttributes.System)))))
+                if (!isHiddenFolder(di) || (FSNavigator.mp.currentHiddenFilesVisibility != HiddenFilesVisibility.None && (FSNavigator.mp.currentHiddenFilesVisibility != HiddenFilesVisibility.HiddenVisible || (((di.Attributes & FileAttributes.ReparsePoint) != FileAttributes.ReparsePoint && (di.Attributes & FileAttributes.System) != FileAttributes.System)))))
                 {
                     TotalFolders++;
 
@@ -594,7 +594,7 @@ namespace WPFExplorer
                 FileInfo fi = new FileInfo(f);
                 // Same rule as folders. With HiddenVisible, hidden desktop.ini, thumbs.db and
                 // hidden System files stay out, and the name check ignores case.
-                if (!isHiddenFile(fi) || (FSNavigator.mp.currentHiddenFilesVisibility != HiddenFilesVisibility.Hidden
+                if (!isHiddenFile(fi) || (FSNavigator.mp.currentHiddenFilesVisibility != HiddenFilesVisibility.None
                     && (FSNavigator.mp.currentHiddenFilesVisibility != HiddenFilesVisibility.HiddenVisible
                     || (!(fi.Name.ToLower() == "desktop.ini") && !(fi.Name.ToLower() == "thumbs.db") && (fi.Attributes & FileAttributes.System) != FileAttributes.System))))
                 {

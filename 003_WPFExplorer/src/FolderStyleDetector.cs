@@ -1,5 +1,4 @@
 using System;
-using ExplorerLib;
 
 namespace WPFExplorer
 {

@@ -1,5 +1,4 @@
 using System;
-using ExplorerLib;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.ComponentModel;

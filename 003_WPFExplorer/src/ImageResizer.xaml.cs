@@ -1,4 +1,3 @@
-using FileOperations;
 using Microsoft.WindowsAPICodePack.Shell;
 using System;
 using System.Linq;

@@ -15,7 +15,7 @@ namespace WPFExplorer
         /// </summary>
         public void init() { Size = 40; }
     }
-    internal class Interop
+    internal partial class Interop
     {
         private static IntPtr lastMon = IntPtr.Zero;
         static int lastWidth = 0;

@@ -26,14 +26,9 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Shell;
 using System.Xml.Linq;
-using WPFExplorer.ControlLib;
 using WPFExplorer.Dialogs;
 using WPFExplorer.FS;
-using WPFExplorer.FS.NativeFS;
-using WPFExplorer.FS.VirtualFS;
-using WPFExplorer.Properties;
-using WPFExplorer.Viewers;
-using FileSystemEntry = WPFExplorer.FS.FileSystemEntry;
+using FileSystemEntry = WPFExplorer.FileSystemEntry;
 using Screen = System.Windows.Forms.Screen;
 
 namespace WPFExplorer
@@ -592,7 +587,7 @@ namespace WPFExplorer
         /// </summary>
         void Current_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
-            MessageBox.Show(Utils.errorMsg + "\r\n\r\n" + e.Exception.Message);
+            System.Windows.MessageBox.Show(Utils.errorMsg + "\r\n\r\n" + e.Exception.Message);
             Process.GetCurrentProcess().Kill();
         }
 
@@ -2568,7 +2563,7 @@ namespace WPFExplorer
                     }
                     catch (Exception ex)
                     {
-                        MessageBox.Show("Unable to open \"" + f.fullname + "\"\r\n" + ex.Message, "",  MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        System.Windows.MessageBox.Show("Unable to open \"" + f.fullname + "\"\r\n" + ex.Message, "",  MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     }
                     return;
                 }
@@ -2606,7 +2601,7 @@ namespace WPFExplorer
                     }
                     catch (Exception ex)
                     {
-                        MessageBox.Show("Unable to open \"" + f.fullname + "\"\r\n" + ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        System.Windows.MessageBox.Show("Unable to open \"" + f.fullname + "\"\r\n" + ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     }
                 };
                 Action actionOpen = () =>
@@ -2632,7 +2627,7 @@ namespace WPFExplorer
                         }
                         else
                         {
-                            MessageBox.Show("Unable to open \"" + f.fullname + "\"\r\n" + ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                            System.Windows.MessageBox.Show("Unable to open \"" + f.fullname + "\"\r\n" + ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         }
                     }
                 };
@@ -2654,7 +2649,7 @@ namespace WPFExplorer
                             string description = (string)shellfile.Properties.GetProperty(shellfile.Properties.System.FileDescription.Description.PropertyKey).ValueAsObject;
                             shellfile.Dispose();
                             ucLaunch.tbDesc1.Text = description;
-                            ImageSource src = BgProcess.requestThumbnail(f.fullname);
+                            ImageSource src = BgProcess.requestThumbnail(f.fullname, false);
                             ucLaunch.appIcon.Source = src;
                         }
                         else if (f.ext.ToLower() == ".lnk")
@@ -2675,7 +2670,7 @@ namespace WPFExplorer
                                 {
                                     try
                                     {
-                                        ImageSource src = BgProcess.requestThumbnail(target);
+                                        ImageSource src = BgProcess.requestThumbnail(target, false);
                                         ucLaunch.appIcon.Source = src;
                                     }
                                     catch (Exception)
@@ -2711,7 +2706,7 @@ namespace WPFExplorer
                             // then no icon is shown.
                             if (appPath != "Unknown")
                             {
-                                ImageSource src = BgProcess.requestThumbnail(appPath);
+                                ImageSource src = BgProcess.requestThumbnail(appPath, false);
                                 ucLaunch.appIcon.Source = src;
                             }
                             else
@@ -3349,12 +3344,12 @@ namespace WPFExplorer
                         // shown.
                         if (ex.ErrorCode != -2144927744)
                         {
-                            MessageBox.Show(ex.Message);
+                            System.Windows.MessageBox.Show(ex.Message);
                         }
                     }
                     catch (Exception ex)
                     {
-                        MessageBox.Show(ex.Message);
+                        System.Windows.MessageBox.Show(ex.Message);
                     }
                     opinfo.Dispose();
                     // The source and destination are refreshed only while the window is visible
@@ -3376,7 +3371,7 @@ namespace WPFExplorer
                             }
                             catch (Exception ex)
                             {
-                                MessageBox.Show(ex.Message);
+                                System.Windows.MessageBox.Show(ex.Message);
                             }
                         }));
                     }

@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using System.Reflection;
 using Microsoft.WindowsAPICodePack.Shell;
 using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Windows.Threading;
 using System.Security.Permissions;
 

@@ -248,7 +248,7 @@ namespace WPFExplorer
                     }
                     catch (Exception)
                     {
-                        MessageBox.Show(MainWindow.instance, tbLocation.Text + "\r\nis not a valid path.", "Error");
+                        System.Windows.MessageBox.Show(MainWindow.instance, tbLocation.Text + "\r\nis not a valid path.", "Error");
                     }
 
                 };

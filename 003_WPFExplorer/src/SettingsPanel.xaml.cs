@@ -325,7 +325,7 @@ namespace WPFExplorer
         {
             string txt = tbEmail.Text;
             Utils.copyToClipboard(txt);
-            MessageBox.Show(txt + " copied to the clipboard.", "", MessageBoxButton.OK, MessageBoxImage.Information);
+            System.Windows.MessageBox.Show(txt + " copied to the clipboard.", "", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void btnRunOptimizer_Click(object sender, RoutedEventArgs e)
@@ -336,7 +336,7 @@ namespace WPFExplorer
             }
             catch(Exception ex)
             {
-                MessageBox.Show(ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Exclamation);   
+                System.Windows.MessageBox.Show(ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Exclamation);   
             }
         }
 

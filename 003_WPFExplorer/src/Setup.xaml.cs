@@ -121,7 +121,7 @@ namespace WPFExplorer
         /// </summary>
         private void Current_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
-            MessageBox.Show("Sorry, we have been unable to install Immersive Explorer.\r\n\r\nPlease try to disable your Antivirus, and run \"Immersive Explorer.exe\" again.\r\n\r\nAlternatively, you can choose to run Immersive Explorer directly, by clicking on the \"Use without install\" button.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            System.Windows.MessageBox.Show("Sorry, we have been unable to install Immersive Explorer.\r\n\r\nPlease try to disable your Antivirus, and run \"Immersive Explorer.exe\" again.\r\n\r\nAlternatively, you can choose to run Immersive Explorer directly, by clicking on the \"Use without install\" button.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             try
             {
                 VersionCheck.SendReport("Setup\r\n"+e.Exception.ToString());
@@ -181,7 +181,7 @@ namespace WPFExplorer
                 {
                     this.Dispatcher.Invoke(new Action(() =>
                     {
-                        if (MessageBox.Show(this, VersionCheck.updateText, "Update available", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                        if (System.Windows.MessageBox.Show(this, VersionCheck.updateText, "Update available", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                         {
                             Utils.OpenWebBrowser("https://www.shellapp.example/?src=v" + v.Major + "." + v.Minor + "." + v.Build);
                             Close();
@@ -371,7 +371,7 @@ namespace WPFExplorer
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    System.Windows.MessageBox.Show(ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
         }

@@ -14,7 +14,7 @@ namespace SetupImmersiveExplorer
         /// them, tells the user to extract it first and ends.
         /// </summary>
         private static String[] ProgramFiles = { "Microsoft.WindowsAPICodePack.Shell.dll", "NativeOp.dll",
-            "TaskbarHelper.dll", "en.lang", "ImrsvExBackground.exe" };
+            "TaskbarHelper.dll", "TagLibSharp.dll", "en.lang", "ImrsvExBackground.exe" };
 
         public static bool checkFiles()
         {

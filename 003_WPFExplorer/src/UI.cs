@@ -80,7 +80,7 @@ namespace WPFExplorer
             }
             catch(Exception ex)
             {
-                MessageBox.Show("Unable to load the language file.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                System.Windows.MessageBox.Show("Unable to load the language file.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 Application.Current.Shutdown();
             }
         }

@@ -1,4 +1,3 @@
-using ExplorerLib;
 using System.Windows;
 using System.Windows.Media;
 

@@ -23,7 +23,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Shapes;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using System.Windows.Media.Effects;
 using System.Windows.Forms;
 
@@ -192,9 +191,14 @@ namespace WPFExplorer
                 int length = int.Parse(sr.ReadLine());
 
                 byte[] buff = new byte[length];
-                // A single Read may return fewer bytes than requested; the buffer is then decoded
-                // with whatever arrived.
-                serverIn.Read(buff, 0, length);
+                // A single Read may return fewer bytes than requested, hence the loop.
+                int offset = 0;
+                while (offset < length)
+                {
+                    int read = serverIn.Read(buff, offset, length - offset);
+                    if (read == 0) break;
+                    offset += read;
+                }
 
                 bi = new BitmapImage();
                 bi.BeginInit();

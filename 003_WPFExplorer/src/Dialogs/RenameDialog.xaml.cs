@@ -80,7 +80,7 @@ namespace WPFExplorer.Dialogs
 				}
 				catch (Exception ex)
 				{
-					MessageBox.Show(ex.Message);
+					System.Windows.MessageBox.Show(ex.Message);
 				}
 
 				MainWindow.instance.currentTabFS.refresh();
