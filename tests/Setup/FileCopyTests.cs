@@ -1,6 +1,7 @@
+extern alias setup;
 using System;
 using System.IO;
-using SetupImmersiveExplorer;
+using setup::SetupImmersiveExplorer;
 using Xunit;
 
 namespace Tests.Setup

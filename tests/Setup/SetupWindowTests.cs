@@ -1,11 +1,12 @@
+extern alias setup;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using SetupImmersiveExplorer;
-using SetupImmersiveExplorer.Properties;
+using setup::SetupImmersiveExplorer;
+using setup::SetupImmersiveExplorer.Properties;
 using Xunit;
 
 namespace Tests.Setup
