@@ -35,12 +35,8 @@ namespace NativeOp
                 {
                     if (!permanent)
                         RecycleBin.Send(item.Path);
-                    else if (Directory.Exists(item.Path))
-                        Directory.Delete(item.Path, true);
-                    else if (File.Exists(item.Path))
-                        File.Delete(item.Path);
                     else
-                        throw new FileNotFoundException("The file or folder does not exist.", item.Path);
+                        Delete(item.Path);
                 });
         }
 
@@ -62,15 +58,10 @@ namespace NativeOp
                     if (!string.Equals(Path.GetPathRoot(item.Path), Path.GetPathRoot(Path.GetFullPath(target)), StringComparison.OrdinalIgnoreCase))
                     {
                         Copy(item.Path, target);
-                        if (Directory.Exists(item.Path))
-                            Directory.Delete(item.Path, true);
-                        else
-                            File.Delete(item.Path);
+                        Delete(item.Path);
                     }
-                    else if (Directory.Exists(item.Path))
-                        Directory.Move(item.Path, target);
                     else
-                        File.Move(item.Path, target);
+                        Move(item.Path, target);
                 });
         }
 
@@ -79,14 +70,7 @@ namespace NativeOp
         /// </summary>
         public void RenameItem(string path, string newName)
         {
-            operations.Add(() =>
-            {
-                string target = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), newName);
-                if (Directory.Exists(path))
-                    Directory.Move(path, target);
-                else
-                    File.Move(path, target);
-            });
+            operations.Add(() => Move(path, Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), newName)));
         }
 
         public void PerformOperations()
@@ -100,6 +84,30 @@ namespace NativeOp
         public void Dispose()
         {
             operations.Clear();
+        }
+
+        /// <summary>
+        /// Deletes a file, or a folder with everything in it.
+        /// </summary>
+        private static void Delete(string path)
+        {
+            if (Directory.Exists(path))
+                Directory.Delete(path, true);
+            else if (File.Exists(path))
+                File.Delete(path);
+            else
+                throw new FileNotFoundException("The file or folder does not exist.", path);
+        }
+
+        /// <summary>
+        /// Moves or renames a file or a folder.
+        /// </summary>
+        internal static void Move(string source, string target)
+        {
+            if (Directory.Exists(source))
+                Directory.Move(source, target);
+            else
+                File.Move(source, target);
         }
 
         /// <summary>

@@ -40,10 +40,7 @@ namespace NativeOp
             string escaped = string.Join("/", Path.GetFullPath(path).Split('/').Select(Uri.EscapeDataString));
             File.WriteAllText(Path.Combine(info, trashName + ".trashinfo"),
                 "[Trash Info]\nPath=" + escaped + "\nDeletionDate=" + DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture) + "\n");
-            if (isFolder)
-                Directory.Move(path, Path.Combine(files, trashName));
-            else
-                File.Move(path, Path.Combine(files, trashName));
+            FileOperation.Move(path, Path.Combine(files, trashName));
         }
     }
 }

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Reflection;
 using System.Threading;
 using System.Windows;
 
@@ -37,8 +35,7 @@ namespace WPFExplorer
             // settings file; the entries then stay empty.
             WPFExplorer.MainWindow.settingsStorage.entries = new Dictionary<string, string>();
             WPFExplorer.MainWindow.settingsStorage.Load();
-            String installDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\product-site.example";
-            if (!String.Equals(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), installDir, StringComparison.OrdinalIgnoreCase)
+            if (!SetupImmersiveExplorer.SetupUtils.runsFromInstallFolder()
                 && WPFExplorer.MainWindow.settingsStorage.GetValueOrDefault("InstallMode", "") != "RunDirectly"
                 && !(args.Length > 0 && (args[0] == "/testmode" || args[0] == "/FirstStart")))
             {

@@ -35,6 +35,18 @@ namespace SetupImmersiveExplorer
         }
 
         /// <summary>
+        /// Whether the running exe stands in the install folder.
+        /// </summary>
+        public static bool runsFromInstallFolder()
+        {
+            String expectedFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\product-site.example";
+
+            String programPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+
+            return String.Equals(Path.GetFullPath(programPath).TrimEnd('\\', '/'), Path.GetFullPath(expectedFolderPath).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
         /// Copies the program's files that stand beside the running exe into the install folder.
         /// A copy that already runs from there has nothing to copy.
         /// </summary>
@@ -44,7 +56,7 @@ namespace SetupImmersiveExplorer
 
             String programPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            if (String.Equals(Path.GetFullPath(programPath).TrimEnd('\\', '/'), Path.GetFullPath(expectedFolderPath).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
+            if (runsFromInstallFolder())
             {
                 return;
             }
