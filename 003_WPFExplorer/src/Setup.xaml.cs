@@ -263,6 +263,7 @@ namespace WPFExplorer
                     if (sender == btnInstall)
                     {
                         MainWindow.settingsStorage.entries["LightMode"] = SetupUtils.shouldRunInLightMode() ? "True" : "False";
+                        MainWindow.settingsStorage.Save();
                         SetupUtils.Install();
                     }
                     else if (sender == btnUninstall)

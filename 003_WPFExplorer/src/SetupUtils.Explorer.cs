@@ -47,8 +47,9 @@ namespace SetupImmersiveExplorer
         }
 
         /// <summary>
-        /// Copies the program's files that stand beside the running exe into the install folder.
-        /// A copy that already runs from there has nothing to copy.
+        /// Copies the program's files that stand beside the running exe into the install folder
+        /// (a copy that already runs from there has nothing to copy), then writes the Start menu's
+        /// shortcut to the installed exe.
         /// </summary>
         public static void Install()
         {
@@ -56,20 +57,20 @@ namespace SetupImmersiveExplorer
 
             String programPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            if (runsFromInstallFolder())
+            if (!runsFromInstallFolder())
             {
-                return;
-            }
+                Directory.CreateDirectory(expectedFolderPath);
 
-            Directory.CreateDirectory(expectedFolderPath);
-
-            foreach (String rf in RequiredFiles)
-            {
-                if (File.Exists(programPath + "\\" + rf))
+                foreach (String rf in RequiredFiles)
                 {
-                    FileCopy(programPath + "\\" + rf, expectedFolderPath + "\\" + rf);
+                    if (File.Exists(programPath + "\\" + rf))
+                    {
+                        FileCopy(programPath + "\\" + rf, expectedFolderPath + "\\" + rf);
+                    }
                 }
             }
+
+            writeShortcut(StartShortcut, "", null);
         }
     }
 }

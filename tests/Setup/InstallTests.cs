@@ -7,7 +7,7 @@ namespace Tests.Setup
     public class InstallTests
     {
         [Fact]
-        public void InstallUnpacksTheProgramsRunsFirstStartAndCopiesTheConfFilesBesideTheSetup()
+        public void InstallUnpacksTheProgramsAndCopiesTheConfFilesBesideTheSetup()
         {
             using (var setup = new SetupProcess())
             {
