@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 namespace WPFExplorer
 {
@@ -37,8 +38,31 @@ namespace WPFExplorer
                 Close();
         }
 
+        /// <summary>
+        /// Writes the image, at its own size or the custom one, as JPEG of the chosen quality or as
+        /// PNG, beside the original as name_resized.jpg or .png. A custom box without a positive
+        /// whole number (quality: 1 to 100) writes nothing and keeps the screen open.
+        /// </summary>
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
+            int width = 0, height = 0, quality = 90;
+            if (rbResolutionCustom.IsChecked == true && (!int.TryParse(customWidth.Text, out width) || width <= 0 || !int.TryParse(customHeight.Text, out height) || height <= 0))
+                return;
+            if (rbQualityMax.IsChecked == true)
+                quality = 100;
+            else if (rbQualityHigh.IsChecked == true)
+                quality = 80;
+            else if (rbCustom.IsChecked == true && rbFormatJpeg.IsChecked == true && (!int.TryParse(customQuality.Text, out quality) || quality < 1 || quality > 100))
+                return;
+
+            bool png = rbFormatPng.IsChecked == true;
+            BitmapEncoder encoder = png ? (BitmapEncoder)new PngBitmapEncoder() : new JpegBitmapEncoder() { QualityLevel = quality };
+            encoder.Frames.Add(BitmapFrame.Create(ImageCacheManager.loadImage(fsfile.fullname, width, height)));
+            string saveTo = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(fsfile.fullname), System.IO.Path.GetFileNameWithoutExtension(fsfile.fullname) + "_resized" + (png ? ".png" : ".jpg"));
+            System.IO.FileStream outFileStream = System.IO.File.Create(saveTo);
+            encoder.Save(outFileStream);
+            outFileStream.Close();
+
             if (Close != null)
                 Close();
 
