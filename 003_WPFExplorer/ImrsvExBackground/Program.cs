@@ -27,7 +27,7 @@ namespace ImrsvExBackground
             sr.ReadLine();
             sw.WriteLine("ImrsvExBackground");
 
-            // Per path: the byte count on one line, then that many bytes (0 when there is no icon).
+            // Per path: the byte count on one line, then that many bytes of PNG.
             // Ends when BgProcess closes the pipe.
             string path;
             while ((path = sr.ReadLine()) != null)
@@ -46,17 +46,23 @@ namespace ImrsvExBackground
             try
             {
                 using (Icon icon = Icon.ExtractAssociatedIcon(path))
-                using (Bitmap bmp = icon.ToBitmap())
-                using (var ms = new MemoryStream())
-                {
-                    bmp.Save(ms, ImageFormat.Png);
-                    return ms.ToArray();
-                }
+                    return toPng(icon);
             }
             catch (Exception)
             {
-                // A folder or a missing file has no icon.
-                return new byte[0];
+                // A folder, a UNC path or a file gone since the folder was listed has no icon of
+                // its own: the generic one answers for it, so that every answer is a PNG.
+                return toPng(SystemIcons.Application);
+            }
+        }
+
+        static byte[] toPng(Icon icon)
+        {
+            using (Bitmap bmp = icon.ToBitmap())
+            using (var ms = new MemoryStream())
+            {
+                bmp.Save(ms, ImageFormat.Png);
+                return ms.ToArray();
             }
         }
 

@@ -66,11 +66,24 @@ namespace NativeOp
         }
 
         /// <summary>
-        /// Gives the file or folder a new name in the same folder.
+        /// Gives the file or folder a new name in the same folder. Directory.Move refuses a new
+        /// name that differs only in case, so such a folder goes through a free temporary name.
         /// </summary>
         public void RenameItem(string path, string newName)
         {
-            operations.Add(() => Move(path, Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), newName)));
+            operations.Add(() =>
+            {
+                string folder = Path.GetDirectoryName(Path.GetFullPath(path));
+                string name = Path.GetFileName(Path.GetFullPath(path));
+                string source = path;
+                if (Directory.Exists(path) && name != newName && string.Equals(name, newName, StringComparison.OrdinalIgnoreCase))
+                {
+                    do source = Path.Combine(folder, Guid.NewGuid().ToString("N"));
+                    while (Directory.Exists(source) || File.Exists(source));
+                    Move(path, source);
+                }
+                Move(source, Path.Combine(folder, newName));
+            });
         }
 
         public void PerformOperations()

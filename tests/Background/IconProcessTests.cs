@@ -64,8 +64,8 @@ namespace Tests.Background
 
                 Assert.Same(exchange, await Task.WhenAny(exchange, Task.Delay(30000)));
                 Assert.True(await exchange, "the process did not end when its input closed");
-                Assert.Empty(answers[1]);
-                foreach (byte[] png in new[] { answers[0], answers[2] })
+                // The folder has no icon of its own and is answered with the generic one.
+                foreach (byte[] png in answers)
                     using (var img = Image.FromStream(new MemoryStream(png)))
                         Assert.True(img.Width > 0 && img.Height > 0);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using NativeOp;
 using Xunit;
 
@@ -108,17 +109,22 @@ namespace Tests.NativeOp
         {
             string file = Touch("src/old.txt");
             string folder = Path.GetDirectoryName(Touch("src/oldfolder/x.txt"));
+            string photos = Path.GetDirectoryName(Touch("src/photos/y.txt"));
 
             using (var fo = new FileOperation())
             {
                 fo.RenameItem(file, "new.txt");
                 fo.RenameItem(folder, "newfolder");
+                fo.RenameItem(photos, "Photos");
                 fo.PerformOperations();
             }
 
             Assert.Equal("src/old.txt", File.ReadAllText(Path.Combine(root, "src", "new.txt")));
             Assert.True(File.Exists(Path.Combine(root, "src", "newfolder", "x.txt")));
             Assert.False(File.Exists(file) || Directory.Exists(folder));
+            // Only in case: the folder ends with the new name and its contents, and nothing else is left.
+            Assert.Equal(new[] { "Photos", "newfolder" }, Directory.GetDirectories(Path.Combine(root, "src")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.True(File.Exists(Path.Combine(root, "src", "Photos", "y.txt")));
         }
 
         [Fact]
