@@ -73,8 +73,9 @@ namespace NativeOp
         {
             operations.Add(() =>
             {
-                string folder = Path.GetDirectoryName(Path.GetFullPath(path));
-                string name = Path.GetFileName(Path.GetFullPath(path));
+                string full = Path.GetFullPath(path);
+                string folder = Path.GetDirectoryName(full);
+                string name = Path.GetFileName(full);
                 string source = path;
                 if (Directory.Exists(path) && name != newName && string.Equals(name, newName, StringComparison.OrdinalIgnoreCase))
                 {
