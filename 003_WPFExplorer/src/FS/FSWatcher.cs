@@ -53,6 +53,7 @@ namespace WPFExplorer.FS
 				w.EnableRaisingEvents = false;
 				w.Dispose();
 				w = null;
+				t = null;
 			}
 		}
 
@@ -62,7 +63,7 @@ namespace WPFExplorer.FS
 			{
 				if (lastChangeRaised.AddSeconds(10) < DateTime.Now)
 				{ //max once every 10 seconds
-					if (lastChangeInternal.AddSeconds(wait) < DateTime.Now)
+					if (lastChangeInternal > lastChangeRaised && lastChangeInternal.AddSeconds(wait) < DateTime.Now)
 					{ //wait "wait" seconds after last change, to let the folder "stabilize" while downloading over Wifi
 						lastChangeRaised = DateTime.Now;
 						// Runs on the polling thread, not the UI thread, and throws if no handler
@@ -78,8 +79,8 @@ namespace WPFExplorer.FS
 		private void W_Changed(object sender, FileSystemEventArgs e)
 		{
 			lastChangeInternal = DateTime.Now;
-			// The polling thread is started on the first event only; later events just move
-			// lastChangeInternal forward.
+			// The polling thread is started on the first event after watching starts; later events
+			// just move lastChangeInternal forward.
 			if (t == null)
 			{
 				run = true;
