@@ -94,11 +94,15 @@ namespace StartupOptimizer
                 };
 
                 Thread thread = new Thread(ts);
+                // A background thread ends with the window instead of keeping the process alive.
+                thread.IsBackground = true;
                 thread.Start();
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                // The start failed, e.g. the elevation prompt was cancelled: it can be tried again.
+                btnStart.IsEnabled = true;
             }
         }
 

@@ -33,11 +33,14 @@ namespace WPFExplorer
         public static void AddFolder(FolderViewModel f)
         {
             // A folder already queued is not queued twice.
-            if (list.Contains(f))
-                return;
+            lock (list)
+            {
+                if (list.Contains(f))
+                    return;
 
-            list.Add(f);
-            wait.Set();
+                list.Add(f);
+                wait.Set();
+            }
         }
 
         public static void run()
@@ -52,8 +55,12 @@ namespace WPFExplorer
                         System.Threading.Thread.Sleep(10);
                     }
 
-                    FolderViewModel f = list[i];
-                    list.Remove(f);
+                    FolderViewModel f;
+                    lock (list)
+                    {
+                        f = list[i];
+                        list.Remove(f);
+                    }
                     // Removing the item shifts the rest down, so stepping back keeps index 0 in
                     // play; the queue is always taken from the front.
                     i--;
@@ -165,6 +172,8 @@ namespace WPFExplorer
                                 numImgFiles = 0;
                                 foreach (var file in files1)
                                 {
+                                    if (FSNavigator.isHiddenFile(file))
+                                        continue;
                                     if (file.Extension.ToLower() == ".jpg" || FSFile.extIsVideo(file.Extension))
                                     {
                                         if (numImgFiles == img1idx || numImgFiles == img2idx || numImgFiles == img3idx)
@@ -213,11 +222,13 @@ namespace WPFExplorer
                 }
 
                 // Sleeps only when the queue is empty; AddFolder sets the event to wake the
-                // thread.
+                // thread. The queue is checked again after the reset, so a folder added in between
+                // is not slept through.
                 if (list.Count == 0)
                 {
                     wait.Reset();
-                    wait.WaitOne();
+                    if (list.Count == 0)
+                        wait.WaitOne();
                 }
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -38,10 +39,10 @@ namespace WPFExplorer
 
         public static void CleanUpQueue()
         {
-            listFolders.Clear();
-            listImg1.Clear();
-            listImg2.Clear();
-            listImg3.Clear();
+            lock (listFolders) listFolders.Clear();
+            lock (listImg1) listImg1.Clear();
+            lock (listImg2) listImg2.Clear();
+            lock (listImg3) listImg3.Clear();
         }
 
         /// <summary>
@@ -58,6 +59,7 @@ namespace WPFExplorer
                     if (fvm.Fsfolder != null && fvm.Fsfolder.fsnav == fs)
                     {
                         listFolders.RemoveAt(i);
+                        i--;
                     }
                 }
             }
@@ -70,6 +72,7 @@ namespace WPFExplorer
                     if (fvm.Fsfolder != null && fvm.Fsfolder.fsnav == fs)
                     {
                         listImg1.RemoveAt(i);
+                        i--;
                     }
                 }
             }
@@ -82,6 +85,7 @@ namespace WPFExplorer
                     if (fvm.Fsfolder != null && fvm.Fsfolder.fsnav == fs)
                     {
                         listImg2.RemoveAt(i);
+                        i--;
                     }
                 }
             }
@@ -94,6 +98,7 @@ namespace WPFExplorer
                     if (fvm.Fsfolder != null && fvm.Fsfolder.fsnav == fs)
                     {
                         listImg3.RemoveAt(i);
+                        i--;
                     }
                 }
             }
@@ -102,10 +107,13 @@ namespace WPFExplorer
         public static void AddFolder(FolderViewModel f)
         {
             // The same view model is queued only once.
-            if (!listFolders.Contains(f))
+            lock (listFolders)
             {
-                listFolders.Add(f);
-                wait.Set();
+                if (!listFolders.Contains(f))
+                {
+                    listFolders.Add(f);
+                    wait.Set();
+                }
             }
         }
 
@@ -129,7 +137,7 @@ namespace WPFExplorer
                 }
                 else
                 {
-                    if (!listImg1.Contains(f)) listImg1.Add(f);
+                    lock (listImg1) if (!listImg1.Contains(f)) listImg1.Add(f);
                 }
             }
 
@@ -141,7 +149,7 @@ namespace WPFExplorer
                 }
                 else
                 {
-                    if (!listImg2.Contains(f)) listImg2.Add(f);
+                    lock (listImg2) if (!listImg2.Contains(f)) listImg2.Add(f);
                 }
             }
 
@@ -153,7 +161,7 @@ namespace WPFExplorer
                 }
                 else
                 {
-                    if (!listImg3.Contains(f)) listImg3.Add(f);
+                    lock (listImg3) if (!listImg3.Contains(f)) listImg3.Add(f);
                 }
             }
 
@@ -235,19 +243,19 @@ namespace WPFExplorer
                                                 if (pimg1 == null)
                                                 {
                                                     pimg1 = fi.FullName;
-                                                    listImg1.Add(fvm);
+                                                    lock (listImg1) listImg1.Add(fvm);
                                                     break;
                                                 }
                                                 else if (pimg2 == null)
                                                 {
                                                     pimg2 = fi.FullName;
-                                                    listImg2.Add(fvm);
+                                                    lock (listImg2) listImg2.Add(fvm);
                                                     break;
                                                 }
                                                 else if (pimg3 == null)
                                                 {
                                                     pimg3 = fi.FullName;
-                                                    listImg3.Add(fvm);
+                                                    lock (listImg3) listImg3.Add(fvm);
                                                     break;
                                                 }
                                             }
@@ -301,6 +309,8 @@ namespace WPFExplorer
                                 numimgs = 0;
                                 foreach (FileInfo fichinfo in fEnum)
                                 {
+                                    if (FSNavigator.isHiddenFile(fichinfo))
+                                        continue;
                                     // Use images here, need to check extension so if it fails before it is not set,
                                     if (fichinfo.Extension.ToLower() == ".jpg" || FSFile.extIsVideo(fichinfo.Extension))
                                     {
@@ -314,17 +324,17 @@ namespace WPFExplorer
                                                 if (pimg1 == null)
                                                 {
                                                     pimg1 = fichinfo.FullName;
-                                                    listImg1.Add(fvm);
+                                                    lock (listImg1) listImg1.Add(fvm);
                                                 }
                                                 else if (pimg2 == null)
                                                 {
                                                     pimg2 = fichinfo.FullName;
-                                                    listImg2.Add(fvm);
+                                                    lock (listImg2) listImg2.Add(fvm);
                                                 }
                                                 else if (pimg3 == null)
                                                 {
                                                     pimg3 = fichinfo.FullName;
-                                                    listImg3.Add(fvm);
+                                                    lock (listImg3) listImg3.Add(fvm);
                                                 }
                                             }
                                         numimgs++;
@@ -340,12 +350,12 @@ namespace WPFExplorer
                             // access not allowed !
                         }
 
-                        // The paths are stored on Fsfolder before this thread reaches
+                        // The paths are stored on the scanned folder before this thread reaches
                         // ProcessImage. ProcessImage reads the path from Fsfolder, and it runs
                         // only on this thread after the folder is finished.
-                        fvm.Fsfolder.pimg1 = pimg1;
-                        fvm.Fsfolder.pimg2 = pimg2;
-                        fvm.Fsfolder.pimg3 = pimg3;
+                        fsf.pimg1 = pimg1;
+                        fsf.pimg2 = pimg2;
+                        fsf.pimg3 = pimg3;
                         // ApplicationIdle lets input and rendering on the UI thread go before
                         // these updates.
                         MainWindow.instance.Dispatcher.Invoke(() =>
@@ -387,9 +397,11 @@ namespace WPFExplorer
                 else if (listFolders.Count == 0 && listImg1.Count == 0 && listImg2.Count == 0 && listImg3.Count == 0)
                 {
                     // The thread sleeps only when all four queues are empty. AddFolder and
-                    // GetFolderImg wake it.
+                    // GetFolderImg wake it. The queues are checked again after the reset, so an
+                    // entry added in between is not slept through.
                     wait.Reset();
-                    wait.WaitOne();
+                    if (listFolders.Count == 0 && listImg1.Count == 0 && listImg2.Count == 0 && listImg3.Count == 0)
+                        wait.WaitOne();
                 }
             }
         }
@@ -494,7 +506,7 @@ namespace WPFExplorer
 
         public static void CleanUpQueue()
         {
-            list.Clear();
+            lock (list) list.Clear();
         }
 
         /// <summary>
@@ -504,15 +516,18 @@ namespace WPFExplorer
         /// </summary>
         public static void AddImage(string f, TypeImg t)
         {
-            for (int i = 0; i < list.Count; i++)
+            lock (list)
             {
-                ImgInfo finfo = list[i];
-                if (finfo.fullname == f && finfo.type == t) return;
-                else if (finfo.type == t)
+                for (int i = 0; i < list.Count; i++)
                 {
-                    list.Remove(finfo);
-                    // Removal shifts the next item into this index, so i steps back.
-                    i--;
+                    ImgInfo finfo = list[i];
+                    if (finfo.fullname == f && finfo.type == t) return;
+                    else if (finfo.type == t)
+                    {
+                        list.Remove(finfo);
+                        // Removal shifts the next item into this index, so i steps back.
+                        i--;
+                    }
                 }
             }
             ImgInfo info = new ImgInfo();
@@ -532,8 +547,11 @@ namespace WPFExplorer
             }
             // Full-size requests go to the back and the others to the front, so the screen-size
             // picture and the neighbours load before the full-size one.
-            if (t == TypeImg.currentFull) list.Insert(list.Count, info);
-            else list.Insert(0, info);
+            lock (list)
+            {
+                if (t == TypeImg.currentFull) list.Insert(list.Count, info);
+                else list.Insert(0, info);
+            }
             wait.Set();
         }
 
@@ -600,15 +618,22 @@ namespace WPFExplorer
                 if (list.Count == 0)
                 {
                     wait.Reset();
-                    wait.WaitOne();
+                    if (list.Count == 0)
+                        wait.WaitOne();
                 }
                 else
                 {
                     // The item stays queued while it loads and is removed afterwards, so AddImage
-                    // sees it as pending during the load.
-                    ImgInfo info = list[0];
+                    // sees it as pending during the load. The queue may have been cleared since
+                    // the count was read.
+                    ImgInfo info;
+                    lock (list)
+                    {
+                        if (list.Count == 0) continue;
+                        info = list[0];
+                    }
                     work(info, true);
-                    list.Remove(info);
+                    lock (list) list.Remove(info);
                 }
             }
         }
@@ -635,7 +660,7 @@ namespace WPFExplorer
 
         public static void CleanUpQueue()
         {
-            list.Clear();
+            lock (list) list.Clear();
         }
 
         public static void CleanUpQueue(FSNavigator fs)
@@ -648,6 +673,7 @@ namespace WPFExplorer
                     if (fvm.FsFile != null && fvm.FsFile.fsnav == fs)
                     {
                         list.RemoveAt(i);
+                        i--;
                     }
                 }
             }
@@ -666,8 +692,11 @@ namespace WPFExplorer
 
                 // A random insert position makes thumbnails appear scattered over the view instead
                 // of in list order.
-                int pos = random.Next(0, list.Count());
-                list.Insert(pos, f);
+                lock (list)
+                {
+                    int pos = random.Next(0, list.Count());
+                    list.Insert(pos, f);
+                }
                 wait.Set();
             }
         }
@@ -676,7 +705,7 @@ namespace WPFExplorer
         {
             Size size;
             // work removes the item itself. The index steps in run depend on this removal.
-            list.Remove(f);
+            lock (list) list.Remove(f);
 
             // Files that are not images or videos are left untouched.
             if (!f.FsFile.IsImageOrVideo)
@@ -763,7 +792,13 @@ namespace WPFExplorer
                 {
                     if (!MainWindow.instance.running)
                         return;
-                    FileViewModel fileViewModel = list[i];
+                    FileViewModel fileViewModel;
+                    lock (list)
+                    {
+                        // The queue may have been cleared since the count was read.
+                        if (i >= list.Count) break;
+                        fileViewModel = list[i];
+                    }
                     if (fileViewModel.FsFile.fsnav == MainWindow.instance.currentTabFS)
                     {
                         // priority this
@@ -793,7 +828,8 @@ namespace WPFExplorer
                 {
                     processInProgress = true;
                     wait.Reset();
-                    wait.WaitOne();
+                    if (list.Count == 0)
+                        wait.WaitOne();
                 }
             }
         }
@@ -807,7 +843,8 @@ namespace WPFExplorer
 
         public static Thread t = new Thread(run);
 
-        private static Dictionary<string, string> descriptions = new Dictionary<string, string>();
+        // Written by the worker and read by AddItem on the UI thread.
+        private static ConcurrentDictionary<string, string> descriptions = new ConcurrentDictionary<string, string>();
 
         public static void Start()
         {
@@ -821,7 +858,7 @@ namespace WPFExplorer
 
         public static void CleanUpQueue()
         {
-            list.Clear();
+            lock (list) list.Clear();
         }
 
         public static void CleanUpQueue(FSNavigator fs)
@@ -834,6 +871,7 @@ namespace WPFExplorer
                     if (fvm.FsFile != null && fvm.FsFile.fsnav == fs)
                     {
                         list.RemoveAt(i);
+                        i--;
                     }
                 }
             }
@@ -850,19 +888,19 @@ namespace WPFExplorer
             }
             if (!list.Contains(f))
             {
-                list.Add(f);
+                lock (list) list.Add(f);
                 wait.Set();
             }
         }
 
         public static void work(FileViewModel f, bool invoke)
         {
+            ShellObject shellObject = null;
             try
             {
                 string Fullname = f.fullname;
                 string extension = f.FsFile.ext.ToLower();
                 string Fdescription = null;
-                ShellObject shellObject = null;
 
                 // Executables get a description per file from the shell's FileDescription
                 // property. Other types get one per lowercased extension from AssocQueryString.
@@ -878,7 +916,7 @@ namespace WPFExplorer
                         if (shellObject == null)
                             shellObject = ShellObject.FromParsingName(Fullname);
                         Fdescription = (string)shellObject.Properties.GetProperty(shellObject.Properties.System.FileDescription.Description.PropertyKey).ValueAsObject;
-                        descriptions.Add(Fullname, Fdescription);
+                        descriptions[Fullname] = Fdescription;
                     }
                 }
                 else
@@ -890,7 +928,7 @@ namespace WPFExplorer
                     else
                     {
                         Fdescription = InteropFS.AssocQueryString(InteropFS.AssocStr.FriendlyDocName, extension);
-                        descriptions.Add(extension, Fdescription);
+                        descriptions[extension] = Fdescription;
                     }
                 }
 
@@ -910,7 +948,7 @@ namespace WPFExplorer
                         {
                             Fdescription = t;
                         }
-                        descriptions.Add(Fullname, Fdescription);
+                        descriptions[Fullname] = Fdescription;
                     }
                 }
 
@@ -950,6 +988,8 @@ namespace WPFExplorer
             }
             catch (Exception)
             {
+                if (shellObject != null)
+                    shellObject.Dispose();
             }
         }
 
@@ -964,9 +1004,15 @@ namespace WPFExplorer
                 {
                     if (!MainWindow.instance.running)
                         return;
-                    FileViewModel f = list[i];
+                    FileViewModel f;
+                    lock (list)
+                    {
+                        // The queue may have been cleared since the count was read.
+                        if (i >= list.Count) break;
+                        f = list[i];
+                    }
                     work(f, true);
-                    list.Remove(f);
+                    lock (list) list.Remove(f);
                 }
 
                 if (!MainWindow.instance.running)
@@ -975,7 +1021,8 @@ namespace WPFExplorer
                 if (list.Count == 0)
                 {
                     wait.Reset();
-                    wait.WaitOne();
+                    if (list.Count == 0)
+                        wait.WaitOne();
                 }
             }
         }
@@ -1003,7 +1050,7 @@ namespace WPFExplorer
 
         public static void CleanUpQueue()
         {
-            list.Clear();
+            lock (list) list.Clear();
         }
 
         public static void CleanUpQueue(FSNavigator fs)
@@ -1016,6 +1063,7 @@ namespace WPFExplorer
                     if (fvm.FsFile != null && fvm.FsFile.fsnav == fs)
                     {
                         list.RemoveAt(i);
+                        i--;
                     }
                 }
             }
@@ -1032,7 +1080,7 @@ namespace WPFExplorer
                     work(f, false);
                     return;
                 }
-                list.Add(f);
+                lock (list) list.Add(f);
                 wait.Set();
             }
         }
@@ -1097,9 +1145,15 @@ namespace WPFExplorer
                 {
                     if (!MainWindow.instance.running)
                         return;
-                    FileViewModel f = list[i];
+                    FileViewModel f;
+                    lock (list)
+                    {
+                        // The queue may have been cleared since the count was read.
+                        if (i >= list.Count) break;
+                        f = list[i];
+                    }
                     work(f, true);
-                    list.Remove(f);
+                    lock (list) list.Remove(f);
                 }
 
                 if (!MainWindow.instance.running)
@@ -1109,7 +1163,8 @@ namespace WPFExplorer
                 {
                     
                     wait.Reset();
-                    wait.WaitOne();
+                    if (list.Count == 0)
+                        wait.WaitOne();
                 }
             }
         }

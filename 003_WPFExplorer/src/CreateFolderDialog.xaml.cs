@@ -107,8 +107,8 @@ namespace WPFExplorer
         #region TF keyboard stuff
         private void tbName_KeyDown(object sender, KeyEventArgs e)
         {
-            //simulates the OK button when the user presses enter
-            if (e.Key == Key.Return)
+            //simulates the OK button when the user presses enter, only while OK is enabled
+            if (e.Key == Key.Return && btnOK.IsEnabled)
             {
                 createFolder();
             }

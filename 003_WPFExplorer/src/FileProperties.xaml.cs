@@ -161,6 +161,16 @@ namespace WPFExplorer
             {
                 if (file != null) file.Close();
             }
+            catch (Exception)
+            {
+                // A file that cannot be read gives no hashes; the button is enabled again.
+                if (file != null) file.Close();
+                this.Dispatcher.Invoke(new Action(() =>
+                {
+                    this.pb.Visibility = Visibility.Collapsed;
+                    btnHash.IsEnabled = true;
+                }));
+            }
         }
         private void btnHash_Click(object sender, RoutedEventArgs e)
         {

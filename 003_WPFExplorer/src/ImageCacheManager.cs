@@ -154,15 +154,15 @@ namespace WPFExplorer
         /// <summary>
         /// First evicts the least recently accessed entries until 800 remain. Then it drops the
         /// large bitmaps of the oldest holders until only 4 keep a screen or full size. Thumbnails
-        /// stay. Entries stamped at or after the loop's DateTime.Now are never chosen, and bestObj
-        /// would then stay null.
+        /// stay. The search starts from the latest possible time, so an entry stamped after a
+        /// clock change is still chosen.
         /// </summary>
         private static void purgeCache()
         {
             while (cache.Count > 800)
             {
                 String bestObj = null;
-                DateTime dtMin = DateTime.Now;
+                DateTime dtMin = DateTime.MaxValue;
                 foreach (KeyValuePair<String, ImageObject> kvp in ImageCacheManager.cache)
                 {
                     if (kvp.Value.lastAccess < dtMin)
@@ -182,7 +182,7 @@ namespace WPFExplorer
             while (count > 4)
             {
                 ImageObject bestObj = null;
-                DateTime dtMin = DateTime.Now;
+                DateTime dtMin = DateTime.MaxValue;
                 foreach (KeyValuePair<String, ImageObject> kvp in cache)
                 {
                     if (kvp.Value.fullsize != null || kvp.Value.mediumsize != null)
@@ -255,6 +255,7 @@ namespace WPFExplorer
                         ShellObject shellObj = null;
                         if (!isVideo)
                         {
+                            FileStream inp = null;
                             try
                             {
                                 // Tag 20521 is the EXIF thumbnail's orientation and tag 20507 its
@@ -262,7 +263,7 @@ namespace WPFExplorer
                                 // im.Height still give the main image's size.
                                 if (MainWindow.instance.useExifThumbnails)
                                 {
-                                    FileStream inp = File.OpenRead(path);
+                                    inp = File.OpenRead(path);
                                     System.Drawing.Image im = System.Drawing.Image.FromStream(inp, false, false);
                                     int orient = 0;
                                     if (Array.IndexOf(im.PropertyIdList, 20521) != -1)
@@ -300,56 +301,63 @@ namespace WPFExplorer
                                     inp.Close();
                                     inp.Dispose();
                                 }
-                                // BitmapImage.Width is in device-independent units, so it matches
-                                // the pixel count only at 96 DPI.
+                                // PixelWidth and PixelHeight give the pixel count at any DPI.
                                 if (io.resolution.Width == 0)
                                 {
-                                    FileStream inp = File.OpenRead(path);
+                                    inp = File.OpenRead(path);
                                     var decoder = new BitmapImage();
                                     decoder.BeginInit();
                                     decoder.CacheOption = BitmapCacheOption.Default;
                                     decoder.StreamSource = inp;
                                     decoder.EndInit();
-                                    io.resolution = new Size(decoder.Width, decoder.Height);
+                                    io.resolution = new Size(decoder.PixelWidth, decoder.PixelHeight);
                                     inp.Close();
                                     inp.Dispose();
                                 }
                             }
                             catch (Exception e)
                             {
+                                if (inp != null)
+                                    inp.Close();
                             }
                         }
-                        if (result == null)
+                        try
                         {
-                            if (shellObj == null)
-                                shellObj = ShellObject.FromParsingName(path);
-                            ShellThumbnail shellThumbnail = shellObj.Thumbnail;
-                            // With no shell thumbnail, a still image is decoded at 300 px wide,
-                            // and a video gets null.
-                            if (shellThumbnail == null)
+                            if (result == null)
                             {
-                                if (!isVideo)
+                                if (shellObj == null)
+                                    shellObj = ShellObject.FromParsingName(path);
+                                ShellThumbnail shellThumbnail = shellObj.Thumbnail;
+                                // With no shell thumbnail, a still image is decoded at 300 px wide,
+                                // and a video gets null.
+                                if (shellThumbnail == null)
                                 {
-                                    result = loadImage(path, 300, 0);
+                                    if (!isVideo)
+                                    {
+                                        result = loadImage(path, 300, 0);
+                                    }
                                 }
-                            }
-                            else
-                            {
-                                shellThumbnail.AllowBiggerSize = false;
-                                shellThumbnail.FormatOption = ShellThumbnailFormatOption.ThumbnailOnly;
-                                result = shellThumbnail.BitmapSource;
-                                result.Freeze();
-
-                                if (isVideo)
+                                else
                                 {
-                                    UInt32 width = (UInt32)shellObj.Properties.GetProperty(shellObj.Properties.System.Video.FrameWidth.PropertyKey).ValueAsObject;
-                                    UInt32 height = (UInt32)shellObj.Properties.GetProperty(shellObj.Properties.System.Video.FrameHeight.PropertyKey).ValueAsObject;
-                                    io.resolution = new Size(width, height);
+                                    shellThumbnail.AllowBiggerSize = false;
+                                    shellThumbnail.FormatOption = ShellThumbnailFormatOption.ThumbnailOnly;
+                                    result = shellThumbnail.BitmapSource;
+                                    result.Freeze();
+
+                                    if (isVideo)
+                                    {
+                                        UInt32 width = (UInt32)shellObj.Properties.GetProperty(shellObj.Properties.System.Video.FrameWidth.PropertyKey).ValueAsObject;
+                                        UInt32 height = (UInt32)shellObj.Properties.GetProperty(shellObj.Properties.System.Video.FrameHeight.PropertyKey).ValueAsObject;
+                                        io.resolution = new Size(width, height);
+                                    }
                                 }
                             }
                         }
-                        if (shellObj != null)
-                            shellObj.Dispose();
+                        finally
+                        {
+                            if (shellObj != null)
+                                shellObj.Dispose();
+                        }
                         io.thumbnail = result;
                     }
                 }
@@ -380,12 +388,19 @@ namespace WPFExplorer
                             ShellObject shellObj = ShellObject.FromParsingName(path);
                             // The shell gives dimensions like "W x H", wrapped in directional
                             // marks that are trimmed off. The parse expects one space each side of
-                            // the 'x'.
-                            String dims = shellObj.Properties.GetProperty<String>(shellObj.Properties.System.Image.Dimensions.PropertyKey).Value.Trim(new char[] { '\u202A', '\u202C' });
-                            int iof = dims.IndexOf('x');
-                            int w = int.Parse(dims.Substring(0, iof - 1));
-                            int hs = int.Parse(dims.Substring(iof + 2));
-                            io.resolution = new System.Windows.Size(w, hs);
+                            // the 'x'. Without them the resolution stays unknown and the loaded
+                            // picture is still returned.
+                            try
+                            {
+                                String dims = shellObj.Properties.GetProperty<String>(shellObj.Properties.System.Image.Dimensions.PropertyKey).Value.Trim(new char[] { '\u202A', '\u202C' });
+                                int iof = dims.IndexOf('x');
+                                int w = int.Parse(dims.Substring(0, iof - 1));
+                                int hs = int.Parse(dims.Substring(iof + 2));
+                                io.resolution = new System.Windows.Size(w, hs);
+                            }
+                            catch (Exception e)
+                            {
+                            }
                             shellObj.Dispose();
                         }
                     }
@@ -400,13 +415,14 @@ namespace WPFExplorer
                     {
                         int h = 0;
                         Boolean doUpdateResolution = true;
+                        ShellObject shellObj = null;
                         try
                         {
                             int w2 = (int)io.resolution.Width;
                             int h2 = (int)io.resolution.Height;
                             if (w2 == 0)
                             {
-                                ShellObject shellObj = ShellObject.FromParsingName(path);
+                                shellObj = ShellObject.FromParsingName(path);
                                 String dims = shellObj.Properties.GetProperty<String>(shellObj.Properties.System.Image.Dimensions.PropertyKey).Value.Trim(new char[] { '\u202A', '\u202C' });
                                 int iof = dims.IndexOf('x');
                                 w2 = int.Parse(dims.Substring(0, iof - 1));
@@ -416,9 +432,8 @@ namespace WPFExplorer
                             }
                             // Widths over 4096 are decoded at 4096, and the true resolution is
                             // kept from the metadata. For tall images the width is scaled so the
-                            // height comes out near 4096, for example 3000 by 6000 gives 2048.
-                            // Here doUpdateResolution stays true, so the stored resolution becomes
-                            // the reduced size.
+                            // height comes out near 4096, for example 3000 by 6000 gives 2048,
+                            // and the true resolution is kept as well.
                             if (w2 > 4096)
                             {
                                 h = 4096;
@@ -428,11 +443,13 @@ namespace WPFExplorer
                             if (h2 > 4096 && h2 > w2)
                             {
                                 h = (int)Math.Ceiling((((double)w2) / ((double)h2)) * 4096);
+                                doUpdateResolution = false;
                             }
                         }
                         catch (Exception e)
                         {
-
+                            if (shellObj != null)
+                                shellObj.Dispose();
                         }
                         result = loadImage(path, h, 0);
                         if (result == null)

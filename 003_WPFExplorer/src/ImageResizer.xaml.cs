@@ -138,6 +138,7 @@ namespace WPFExplorer
             }
             System.Windows.Media.Animation.Storyboard sbZoom = (System.Windows.Media.Animation.Storyboard)img1.Resources["zoom"];
 
+            sbZoom.Completed -= sbZoom_Completed;
             sbZoom.Completed += sbZoom_Completed;
             sbZoom.Begin();
             e.Handled = true;

@@ -17,11 +17,18 @@ namespace WPFExplorer
             int h = 1024;
             int h2 = h;
             Microsoft.WindowsAPICodePack.Shell.ShellObject shellObj = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(filename);
-            String dims = shellObj.Properties.GetProperty<String>(shellObj.Properties.System.Image.Dimensions.PropertyKey).Value.Trim(new char[] { '\u202A', '\u202C' });
-            int iof = dims.IndexOf('x');
-            int w = int.Parse(dims.Substring(0, iof - 1));
-            int hs = int.Parse(dims.Substring(iof + 2));
-            shellObj.Dispose();
+            int w;
+            try
+            {
+                String dims = shellObj.Properties.GetProperty<String>(shellObj.Properties.System.Image.Dimensions.PropertyKey).Value.Trim(new char[] { '\u202A', '\u202C' });
+                int iof = dims.IndexOf('x');
+                w = int.Parse(dims.Substring(0, iof - 1));
+                int hs = int.Parse(dims.Substring(iof + 2));
+            }
+            finally
+            {
+                shellObj.Dispose();
+            }
             // The width-1024 rule matches the cache's screen size. The decoded height follows the
             // aspect ratio.
             if (w > 0 && w < h)
@@ -31,8 +38,14 @@ namespace WPFExplorer
             JpegBitmapEncoder encoder = new JpegBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(result));
             System.IO.FileStream outFileStream = System.IO.File.Create(@saveTo);
-            encoder.Save(outFileStream);
-            outFileStream.Close();
+            try
+            {
+                encoder.Save(outFileStream);
+            }
+            finally
+            {
+                outFileStream.Close();
+            }
         }
     }
 }

@@ -19,9 +19,10 @@ namespace WPFExplorer
         /// </summary>
         public static bool getLanguageList()
         {
+            HttpWebResponse response = null;
             try { 
                 HttpWebRequest request = (HttpWebRequest) WebRequest.Create("https://www.shellapp.example/app/languages/List.xml");
-                HttpWebResponse response = (HttpWebResponse) request.GetResponse();
+                response = (HttpWebResponse) request.GetResponse();
                 Stream stream = response.GetResponseStream();
                 XmlTextReader reader = new XmlTextReader(new StreamReader(stream));
                 languageList = new List<LanguageListBoxItem>();
@@ -55,6 +56,8 @@ namespace WPFExplorer
             }
             catch (Exception)
             {
+                if (response != null)
+                    response.Close();
                 return false;
             }
         }
@@ -84,7 +87,10 @@ namespace WPFExplorer
                         break;
                     line = line.Trim();
                     if (line == "NOT FOUND")
+                    {
+                        response.Close();
                         return;
+                    }
                     int index;
                     if ((index = line.IndexOf("=")) != -1)
                     {
@@ -122,6 +128,8 @@ namespace WPFExplorer
 
         public static void downloadLanguage(String lang, Window window)
         {
+            HttpWebResponse response = null;
+            FileStream Fs = null;
             try
             {
                 String baseDir = Path.GetFullPath(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location));
@@ -133,24 +141,29 @@ namespace WPFExplorer
                     throw new IOException("Invalid language file name.");
                 }
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://www.shellapp.example/download/app/?lang="+lang);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
                 Stream stream = response.GetResponseStream();
     
-                FileStream Fs = File.Create(targetFile);
+                Fs = File.Create(targetFile);
                 int total = 0;
-                // Copies 128-byte chunks until the byte count equals ContentLength; when Read
-                // returns 0 it sleeps for 1 ms and tries again.
+                int size;
+                // Copies 128-byte chunks until the byte count equals ContentLength, or until Read
+                // returns 0 at the end of the reply. A reply that ends short of its length fails.
                 do
                 {
                     byte[] data = new byte[128];
-                    int size = stream.Read(data, 0, data.Length);
+                    size = stream.Read(data, 0, data.Length);
                     if (size == 0)
                     {
                         Thread.Sleep(1);
                     }
                     total += size;
                     Fs.Write(data, 0, size);
-                } while (total != response.ContentLength);
+                } while (total != response.ContentLength && size != 0);
+                if (response.ContentLength >= 0 && total != response.ContentLength)
+                {
+                    throw new IOException("Incomplete download.");
+                }
                 Fs.Close();
                 stream.Close();
                 response.Close();
@@ -159,6 +172,14 @@ namespace WPFExplorer
             }
             catch (Exception ex)
             {
+                // A partly written file is not left behind as a language.
+                if (Fs != null)
+                {
+                    Fs.Close();
+                    File.Delete(Fs.Name);
+                }
+                if (response != null)
+                    response.Close();
                 MetroMessageBox msg = new MetroMessageBox((MainWindow)window);
                 msg.show("Download error", "Unable to download " + lang, null);
             }

@@ -1977,11 +1977,17 @@ namespace WPFExplorer
                 return;
             }
             src2.CacheOption = BitmapCacheOption.OnLoad;
-            src2.EndInit();
-            src2.Freeze();
-            if (file != null)
+            try
             {
-                file.Close();
+                src2.EndInit();
+                src2.Freeze();
+            }
+            finally
+            {
+                if (file != null)
+                {
+                    file.Close();
+                }
             }
             imgBrushWallpaper.ImageSource = src2;
             if (animateWallpaper)
@@ -2864,12 +2870,13 @@ namespace WPFExplorer
         }
 
         /// <summary>
-        /// Each call adds another Completed handler to the shared storyboard, so the focus handler
-        /// can run several times per show.
+        /// The Completed handler is removed before it is added, so the focus handler runs once per
+        /// show.
         /// </summary>
         public void displayPanel()
         {
             pnlHost.Visibility = Visibility.Visible;
+            (pnlHost.Resources["sbPnl"] as Storyboard).Completed -= sbPnl_Completed;
             (pnlHost.Resources["sbPnl"] as Storyboard).Completed += sbPnl_Completed;
             (pnlHost.Resources["sbPnl"] as Storyboard).Begin();
         }
@@ -2929,6 +2936,7 @@ namespace WPFExplorer
             {
                 btnSettings.Visibility = Visibility.Visible;
             }
+            (pnlHost.Resources["sbPnlOut"] as Storyboard).Completed -= pnlHostClose_Completed;
             (pnlHost.Resources["sbPnlOut"] as Storyboard).Completed += pnlHostClose_Completed;
             (pnlHost.Resources["sbPnlOut"] as Storyboard).Begin();
             // Without a wallpaper, a dialog that requested doRefresh gets the current tab
@@ -3205,6 +3213,7 @@ namespace WPFExplorer
                     MetroMessageBox msg = new MetroMessageBox(this);
                     msg.show("Error", ex.Message, null);
                 }
+                fsoperationinfo.Dispose();
 
                 currentTabFS.refresh();
             }
@@ -3352,6 +3361,7 @@ namespace WPFExplorer
                         System.Windows.MessageBox.Show(ex.Message);
                     }
                     opinfo.Dispose();
+                    fo.Dispose();
                     // The source and destination are refreshed only while the window is visible
                     // and the current tab shows one of them.
                     if (MainWindow.instance.IsVisible)

@@ -31,9 +31,10 @@ namespace WPFExplorer
         public static int getVideoOrientation(string path)
         {
             int result = 0;
+            System.Diagnostics.Process p = null;
             try
             {
-                System.Diagnostics.Process p = new System.Diagnostics.Process();
+                p = new System.Diagnostics.Process();
                 p.StartInfo = new System.Diagnostics.ProcessStartInfo(processName);
                 p.StartInfo.Arguments = "\"" + path + "\"";
                 p.StartInfo.RedirectStandardOutput = true;
@@ -55,6 +56,11 @@ namespace WPFExplorer
             }
             catch(Exception)
             {
+            }
+            finally
+            {
+                if (p != null)
+                    p.Dispose();
             }
             return result;
         }

@@ -68,13 +68,12 @@ namespace WPFExplorer
                 btYes.Width = 100;
                 btYes.Height = 40;
                 btYes.Margin = new Thickness(10, 10, 10, 20);
-                // The yes action runs before the overlay is removed, so an action that opens
-                // another box on this same instance replaces g, and close() then removes the new
-                // box instead of the old one.
+                // The overlay is removed before the yes action runs, so the action may show a new
+                // box on this same instance.
                 btYes.Click += new RoutedEventHandler((sender, args) =>
                 {
-                    yesAction();
                     close();
+                    yesAction();
                 });
 
             }
@@ -86,8 +85,8 @@ namespace WPFExplorer
             btNo.Width = 100;
             btNo.Height = 40;
             btNo.Margin = new Thickness(10, 10, 10, 20);
-            // Here the order is reversed: the overlay is removed first, so noAction may safely
-            // show a new box on this instance.
+            // As for yes, the overlay is removed first, so noAction may safely show a new box on
+            // this instance.
             btNo.Click += new RoutedEventHandler((sender, args) =>
             {
                 close();
@@ -255,6 +254,8 @@ namespace WPFExplorer
         public void close()
         {
             instance.mainContainer.Children.Remove(layer);
+            // sp leaves its border, so the next show can place it in a new one.
+            b.Child = null;
             isVisible = false;
         }
     }

@@ -17,6 +17,8 @@ namespace WPFExplorer
 
         void MetroListBox_Loaded(object sender, RoutedEventArgs e)
         {
+            // Loaded comes again after each unload, so the handler is removed before it is added.
+            panel.LayoutUpdated -= Panel_LayoutUpdated;
             panel.LayoutUpdated += Panel_LayoutUpdated;
         }
 

@@ -44,6 +44,7 @@ namespace WPFExplorer
 
         public void Load()
         {
+            FileStream fs = null;
             try
             {
                 // A missing file marks this as the first start; OpenOrCreate then creates it
@@ -52,8 +53,8 @@ namespace WPFExplorer
                 {
                     MainWindow.instance.lastStartVersion = "FirstStart";
                 }
-                FileStream fs = System.IO.File.Open(path, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
                 entries = new Dictionary<string, string>();
+                fs = System.IO.File.Open(path, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
                 StreamReader sr = new StreamReader(fs);
                 while (true)
                 {
@@ -65,16 +66,18 @@ namespace WPFExplorer
                     {
                         string key = line.Substring(0, index);
                         string value = line.Substring(index + 1);
-                        // A repeated key throws and the empty catch stops loading, keeping only
-                        // the entries read before it.
-                        entries.Add(key, value);
+                        // A repeated key keeps the value of its last line.
+                        entries[key] = value;
                     }
                 }
                 sr.Close();
                 fs.Close();
             }
             catch (Exception ex)
-            {}
+            {
+                if (fs != null)
+                    fs.Close();
+            }
         }
 
         public void Save()

@@ -355,7 +355,13 @@ namespace WPFExplorer
                     launch();
                 }
             }
-            catch (Exception ex){}
+            catch (Exception ex)
+            {
+                // The folder shortcuts or the pinning failed: the user is told, and the program
+                // still starts.
+                System.Windows.MessageBox.Show(ex.Message, "", MessageBoxButton.OK, MessageBoxImage.Warning);
+                launch();
+            }
             
         }
 

@@ -128,6 +128,10 @@ namespace WPFExplorer
         {
           SizeDescription = GetSizeDescription;
         }
+        else
+        {
+          SizeDescription = null;
+        }
 
         // backgroundImage was just set to null above and nothing in this setter assigns it again,
         // so every image or video is queued for a thumbnail.

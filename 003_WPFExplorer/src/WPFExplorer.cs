@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -62,13 +63,15 @@ namespace WPFExplorer
         AnonymousPipeServerStream serverIn;
         System.IO.StreamWriter sw;
         System.IO.StreamReader sr;
-        public Dictionary<string, IconObject> iconCache;
+        bool stopped;
+        // Filled and purged by requestThumbnail on the icon loader's thread and the UI thread.
+        public ConcurrentDictionary<string, IconObject> iconCache;
 
         public BgProcess()
         {
             serverOut = new AnonymousPipeServerStream(PipeDirection.Out, HandleInheritability.Inheritable);
             serverIn = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.Inheritable);
-            iconCache = new Dictionary<string, IconObject>(200);
+            iconCache = new ConcurrentDictionary<string, IconObject>();
 
         }
 
@@ -80,9 +83,9 @@ namespace WPFExplorer
         {
             while(iconCache.Count >= 200) {
                 string oldest = null;
-                // Starting from now means any entry accessed earlier becomes a candidate; oldest
-                // stays null only if every entry was touched at this exact instant.
-                DateTime t = DateTime.Now;
+                // Starting from the latest possible time makes every entry a candidate, even one
+                // stamped after a clock change.
+                DateTime t = DateTime.MaxValue;
 
                 foreach (var element in iconCache)
                     if (element.Value.lastAccess < t)
@@ -90,7 +93,8 @@ namespace WPFExplorer
                         t = element.Value.lastAccess;
                         oldest = element.Key;
                     }
-                iconCache.Remove(oldest);
+                IconObject removed;
+                iconCache.TryRemove(oldest, out removed);
 
             }
         }
@@ -127,15 +131,19 @@ namespace WPFExplorer
 
         public void Stop()
         {
+            stopped = true;
             try {
                 sw.Close();
                 sw.Dispose();
+            } catch (Exception)
+            {
+            }
+            finally
+            {
                 sr.Close();
                 sr.Dispose();
                 p.Close();
                 p.Dispose();
-            } catch (Exception)
-            {
             }
         }
 
@@ -164,7 +172,7 @@ namespace WPFExplorer
                 res = instance.iconCache[key].Icon;
             } else
             {
-                if (instance.p.HasExited)
+                if (instance.stopped || instance.p.HasExited)
                     return null;
               
                 lock (instance) 
@@ -173,7 +181,7 @@ namespace WPFExplorer
                     IconObject obj = new IconObject(res);
                     // A null result from a failed request is still cached under its key, so that
                     // key returns null until evicted.
-                    instance.iconCache.Add(key, obj);
+                    instance.iconCache[key] = obj;
                 }
             }
             instance.purgeCache();
@@ -214,7 +222,7 @@ namespace WPFExplorer
             } catch (Exception)
             {
                 // Any failure in the exchange shuts down the helper; the caller then gets null,
-                // and later requests return null once the process reports it has exited.
+                // and so do later requests.
                 Stop();
             }
 
@@ -254,6 +262,7 @@ namespace WPFExplorer
 
         public void Load()
         {
+            FileStream f = null;
             try { 
             if (!File.Exists(path))
             {
@@ -261,8 +270,8 @@ namespace WPFExplorer
                 return;
             }
             
-            FileStream f = File.Open(path, FileMode.OpenOrCreate, FileAccess.ReadWrite);
             entries = new Dictionary<string, string>();
+            f = File.Open(path, FileMode.OpenOrCreate, FileAccess.ReadWrite);
 
             StreamReader r = new StreamReader(f);
             while(true)
@@ -289,9 +298,8 @@ namespace WPFExplorer
                             second_token = ReplaceBeginningOfString(second_token, "%public%", FSNavigator.pathSharedFolders);
                         }
                     
-                        // A duplicate path throws, which aborts loading and leaves only the
-                        // entries read so far.
-                        entries.Add(second_token, tokens[1]);
+                        // A repeated path keeps the value of its last line.
+                        entries[second_token] = tokens[1];
                 }
             }
             
@@ -300,6 +308,8 @@ namespace WPFExplorer
             }
             catch (Exception)
             {
+                if (f != null)
+                    f.Close();
             }
         }
 

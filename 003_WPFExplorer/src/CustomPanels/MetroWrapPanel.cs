@@ -208,8 +208,9 @@ namespace WPFExplorer.CustomPanels {
                 g.posXend = g.posXstart + g.cols * itemWidth;
                 totalPosXstart = g.posXend + separatorSpace;
 
-                // The first group that passes sets firstVisible; later groups leave it as it is.
-                if (xstart <= g.posXstart || g.posXstart <= xend) {
+                // The first group that lies in the view sets firstVisible; later groups leave it as
+                // it is.
+                if (xstart <= g.posXend && g.posXstart <= xend) {
                     if (firstVisible == -1) {
                         // Column under the left edge. Example: xstart 250, group at 0, itemWidth
                         // 100 gives column 2, so with 3 per column firstVisible = startIndex + 6.
@@ -369,7 +370,7 @@ namespace WPFExplorer.CustomPanels {
                 g.posXend = g.posXstart + g.cols * itemHeight;
                 totalPosXstart = g.posXend + separatorSpace;
 
-                if (ystart <= g.posXstart || g.posXstart <= yend) {
+                if (ystart <= g.posXend && g.posXstart <= yend) {
                     if (firstVisible == -1) {
                         // Row under the top edge. Example: ystart 250, itemHeight 100, 4 per row
                         // gives firstVisible = startIndex + 8.
