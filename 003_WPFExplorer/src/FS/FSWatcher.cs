@@ -85,6 +85,8 @@ namespace WPFExplorer.FS
 			{
 				run = true;
 				t = new Thread(update);
+				// A background thread does not keep the process alive once the window has closed.
+				t.IsBackground = true;
 				t.Start();
 			}
 		}
