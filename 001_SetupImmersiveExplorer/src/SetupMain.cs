@@ -59,9 +59,6 @@ namespace SetupImmersiveExplorer
             byte[] bytes = Resources.ImmersiveExplorer;
 
 
-            MemoryStream stream = new MemoryStream(bytes);
-
-
             string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
 
             if(Directory.Exists(desktopPath))
@@ -84,8 +81,6 @@ namespace SetupImmersiveExplorer
                 FileStream fs = File.OpenWrite(filePath);
                 fs.Write(bytes, 0,bytes.Length);
                 fs.Close();
-                
-                stream.Close();
 
                 MessageBox.Show(this,"ImmersiveExplorer.zip has been copied on your Desktop.", "Information", MessageBoxButtons.OK, MessageBoxIcon.Information);
 
@@ -214,13 +209,11 @@ namespace SetupImmersiveExplorer
                {
                    // install and updateAvailable change controls and show dialogs owned by the
                    // form, so they must run on the UI thread through Invoke.
-                   ExecDelegate del = new ExecDelegate(this.install);
-                   this.Invoke(del);
+                   this.Invoke(new ExecDelegate(this.install));
                }
                else
                {
-                   ExecDelegate del = new ExecDelegate(this.updateAvailable);
-                   this.Invoke(del);
+                   this.Invoke(new ExecDelegate(this.updateAvailable));
                }
 
                
