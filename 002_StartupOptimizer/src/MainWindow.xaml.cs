@@ -55,22 +55,17 @@ namespace StartupOptimizer
 
                     try
                     {
-                        Action newText = null;
+                        DateTime dStarted = DateTime.Now;
+                        while (!process.HasExited)
                         {
-                            DateTime dStarted = DateTime.Now;
-                            while (!process.HasExited)
+                            this.Dispatcher.Invoke(new Action(() =>
                             {
-                                // The closure is built once and reused on every tick instead of
-                                // being created each second.
-                                this.Dispatcher.Invoke(newText ?? (newText = new Action(() =>
-                                {
-                                    // The elapsed time is shown as minutes and seconds, for
-                                    // example 75 seconds shows as 01:15.
-                                    tbTime.Text = (DateTime.Now - dStarted).ToString(@"mm\:ss");
-                                })));
+                                // The elapsed time is shown as minutes and seconds, for
+                                // example 75 seconds shows as 01:15.
+                                tbTime.Text = (DateTime.Now - dStarted).ToString(@"mm\:ss");
+                            }));
 
-                                Thread.Sleep(1000);
-                            }
+                            Thread.Sleep(1000);
                         }
 
                         this.Dispatcher.Invoke(new Action(() =>
