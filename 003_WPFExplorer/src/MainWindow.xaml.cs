@@ -1352,7 +1352,7 @@ namespace WPFExplorer
             {
                 if (e.NewSize.Width < 805)
                 {
-                    if ((string)LeftPanelState == "Full")
+                    if (LeftPanelState == "Full")
                     {
                         LefPanelStateOriginal = "Full";
                         LeftPanelState = "Partial";
@@ -1361,7 +1361,7 @@ namespace WPFExplorer
                 }
                 else
                 {
-                    if ((string)LeftPanelState == "Partial" && LefPanelStateOriginal == "Full")
+                    if (LeftPanelState == "Partial" && LefPanelStateOriginal == "Full")
                     {
                         LefPanelStateOriginal = "";
                         LeftPanelState = "Full";
@@ -4300,11 +4300,11 @@ namespace WPFExplorer
         /// </summary>
         private void btnLeftPanel_Click(object sender, RoutedEventArgs e)
         {
-            if ((string)LeftPanelState == "Full")
+            if (LeftPanelState == "Full")
             {
                 LeftPanelState = "Hidden";
             }
-            else if ((string)LeftPanelState == "Partial")
+            else if (LeftPanelState == "Partial")
             {
                 if (Width < 805)
                 {
@@ -4338,7 +4338,7 @@ namespace WPFExplorer
                 (spLeftPanel.Resources["animLeftPanelOpenPartial"] as Storyboard).Completed += SbLeftPanelOpen_Completed;
             }
 
-            if ((string)LeftPanelState == "Hidden")
+            if (LeftPanelState == "Hidden")
             {
                 ScrollViewer c = lbLeftPanel.Template.FindName("scroller", lbLeftPanel) as ScrollViewer;
                 if (c != null)
@@ -4357,7 +4357,7 @@ namespace WPFExplorer
                     SbLeftPanelClose_Completed(null, null);
                 }
             }
-            else if ((string)LeftPanelState == "Full")
+            else if (LeftPanelState == "Full")
             {
                 spLeftPanel.Visibility = Visibility.Visible;
                 sbLeftPanel.Visibility = Visibility.Collapsed;
@@ -4373,7 +4373,7 @@ namespace WPFExplorer
                 cdLeftPanel.Width = new GridLength(250);
                 (spLeftPanel.Resources["animLeftPanelOpen"] as Storyboard).Begin();
             }
-            else if ((string)LeftPanelState == "Partial")
+            else if (LeftPanelState == "Partial")
             {
                 ScrollViewer c = lbLeftPanel.Template.FindName("scroller", lbLeftPanel) as ScrollViewer;
                 if (c != null)
@@ -4392,7 +4392,7 @@ namespace WPFExplorer
 
         private void SbLeftPanelOpen_Completed(object sender, EventArgs e)
         {
-            if ((string)LeftPanelState == "Full")
+            if (LeftPanelState == "Full")
             {
                 ScrollViewer c = lbLeftPanel.Template.FindName("scroller", lbLeftPanel) as ScrollViewer;
                 if (c != null)
@@ -4488,7 +4488,7 @@ namespace WPFExplorer
         /// </summary>
         private void scroller_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
-            if ((string)LeftPanelState == "Partial")
+            if (LeftPanelState == "Partial")
             {
                 ScrollViewer sv = sender as ScrollViewer;
                 if (sv.ViewportHeight + (sbLeftPanel.Visibility == Visibility.Visible ? sbLeftPanel.Height : 0) < sv.ExtentHeight)
