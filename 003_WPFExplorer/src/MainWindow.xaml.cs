@@ -1639,13 +1639,13 @@ namespace WPFExplorer
                 if ((BackgroundColorStyle == "Auto" && currentTabFS.currentFolderStyle == FolderStyle.Documents)
                     || BackgroundColorStyle == "White")
                 {
-                    return new SolidColorBrush(Color.FromArgb((byte)255, (byte)190, (byte)180, (byte)180));
+                    return new SolidColorBrush(Color.FromArgb(255, 190, 180, 180));
                 }
                 if (currentTabFS.currentFolderStyle == FolderStyle.Pictures)
                 {
-                    return new SolidColorBrush(Color.FromArgb((byte)255, (byte)20, (byte)20, (byte)20));
+                    return new SolidColorBrush(Color.FromArgb(255, 20, 20, 20));
                 }
-                return new SolidColorBrush(Color.FromArgb((byte)255, (byte)50, (byte)50, (byte)50));
+                return new SolidColorBrush(Color.FromArgb(255, 50, 50, 50));
             }
         }
 
@@ -1662,11 +1662,11 @@ namespace WPFExplorer
                 {
                     if (isWhite.HasValue && isWhite.Value)
                     {
-                        return new SolidColorBrush(Color.FromArgb(192, (byte)255, (byte)255, (byte)255));
+                        return new SolidColorBrush(Color.FromArgb(192, 255, 255, 255));
                     }
                     // With a wallpaper and dark theme the alpha is TopBottomOpacity plus 35, so
                     // the default 195 gives 230.
-                    return new SolidColorBrush(Color.FromArgb((byte)(TopBottomOpacity + 35), (byte)0, (byte)0, (byte)0));
+                    return new SolidColorBrush(Color.FromArgb((byte)(TopBottomOpacity + 35), 0, 0, 0));
                 }
                 if (currentTabFS.CurrentPath == FSNavigator.MyComputer)
                 {
@@ -1680,7 +1680,7 @@ namespace WPFExplorer
                     }
                     else if ((currentTabFS.CurrentPath + "\\").StartsWith(FSNavigator.pathMyVideos + "\\"))
                     {
-                        bgbrush = new LinearGradientBrush(Color.FromArgb((byte)200, (byte)170, (byte)64, (byte)0), Color.FromArgb((byte)200, (byte)230, (byte)140, (byte)45), 0);
+                        bgbrush = new LinearGradientBrush(Color.FromArgb(200, 170, 64, 0), Color.FromArgb(200, 230, 140, 45), 0);
                     }
                     else if (currentTabFS.currentFolderStyle == FolderStyle.Pictures)
                     {
@@ -1688,24 +1688,24 @@ namespace WPFExplorer
                         // case returned above.
                         if (displayWallpaper)
                         {
-                            bgbrush = new SolidColorBrush(Color.FromArgb((byte)(TopBottomOpacity + 35), (byte)0, (byte)0, (byte)0));
+                            bgbrush = new SolidColorBrush(Color.FromArgb((byte)(TopBottomOpacity + 35), 0, 0, 0));
                         }
                         else if (isWhite.HasValue && isWhite.Value)
                         {
-                            bgbrush = new SolidColorBrush(Color.FromArgb(40, (byte)40, (byte)40, (byte)40));
+                            bgbrush = new SolidColorBrush(Color.FromArgb(40, 40, 40, 40));
                         }
                         else
                         {
-                            bgbrush = new SolidColorBrush(Color.FromArgb((byte)220, (byte)40, (byte)40, (byte)40));
+                            bgbrush = new SolidColorBrush(Color.FromArgb(220, 40, 40, 40));
                         }
                     }
                     else if (currentTabFS.currentFolderStyle == FolderStyle.Music)
                     {
-                        bgbrush = new LinearGradientBrush(Color.FromArgb((byte)210, (byte)0, (byte)84, (byte)128), Color.FromArgb((byte)210, (byte)0, (byte)120, (byte)200), 0);
+                        bgbrush = new LinearGradientBrush(Color.FromArgb(210, 0, 84, 128), Color.FromArgb(210, 0, 120, 200), 0);
                     }
                     else if ((currentTabFS.CurrentPath + "\\").StartsWith(FSNavigator.pathMyDownloads + "\\"))
                     {
-                        bgbrush = new LinearGradientBrush(Color.FromArgb((byte)210, (byte)255, (byte)180, (byte)0), Color.FromArgb((byte)210, (byte)250, (byte)160, (byte)20), 0);
+                        bgbrush = new LinearGradientBrush(Color.FromArgb(210, 255, 180, 0), Color.FromArgb(210, 250, 160, 20), 0);
                     }
                     else
                     {
@@ -1738,11 +1738,11 @@ namespace WPFExplorer
                 // The first switch after start sets colours directly; later switches animate.
                 if (skipBackgroundColorAnim)
                 {
-                    cc.Color = Color.FromArgb((byte)160, (byte)255, (byte)255, (byte)255);
-                    cc2.Color = Color.FromArgb((byte)170, (byte)255, (byte)255, (byte)255);
-                    cc22.Color = Color.FromArgb((byte)170, (byte)255, (byte)255, (byte)255);
-                    cc3.Color = Color.FromArgb((byte)170, (byte)255, (byte)255, (byte)255);
-                    cc4.Color = Color.FromArgb((byte)18, (byte)255, (byte)255, (byte)255);
+                    cc.Color = Color.FromArgb(160, 255, 255, 255);
+                    cc2.Color = Color.FromArgb(170, 255, 255, 255);
+                    cc22.Color = Color.FromArgb(170, 255, 255, 255);
+                    cc3.Color = Color.FromArgb(170, 255, 255, 255);
+                    cc4.Color = Color.FromArgb(18, 255, 255, 255);
                 }
                 else
                 {
@@ -1753,24 +1753,24 @@ namespace WPFExplorer
             {
                 if (skipBackgroundColorAnim)
                 {
-                    cc.Color = Color.FromArgb((byte)MiddleOpacity, (byte)0, (byte)0, (byte)0);
-                    cc2.Color = Color.FromArgb(TopBottomOpacity, (byte)0, (byte)0, (byte)0);
+                    cc.Color = Color.FromArgb((byte)MiddleOpacity, 0, 0, 0);
+                    cc2.Color = Color.FromArgb(TopBottomOpacity, 0, 0, 0);
                     // The middle-to-edge stop uses the larger of the two opacities. With 150 and
                     // 195 it gets 195.
-                    cc22.Color = Color.FromArgb((byte)Math.Max(MiddleOpacity, TopBottomOpacity), (byte)0, (byte)0, (byte)0);
-                    cc3.Color = Color.FromArgb(TopBottomOpacity, (byte)0, (byte)0, (byte)0);
-                    cc4.Color = Color.FromArgb((byte)(32), (byte)0, (byte)0, (byte)0);
+                    cc22.Color = Color.FromArgb((byte)Math.Max(MiddleOpacity, TopBottomOpacity), 0, 0, 0);
+                    cc3.Color = Color.FromArgb(TopBottomOpacity, 0, 0, 0);
+                    cc4.Color = Color.FromArgb(32, 0, 0, 0);
                 }
                 else
                 {
                     // The black animation targets are rewritten before each run because the
                     // opacities can change between runs.
                     Storyboard s = gridCenter.Resources["animToBlack"] as Storyboard;
-                    (s.Children[0] as ColorAnimation).To = Color.FromArgb((byte)MiddleOpacity, (byte)0, (byte)0, (byte)0);
-                    (s.Children[1] as ColorAnimation).To = Color.FromArgb(TopBottomOpacity, (byte)0, (byte)0, (byte)0);
-                    (s.Children[2] as ColorAnimation).To = Color.FromArgb((byte)Math.Max(MiddleOpacity, TopBottomOpacity), (byte)0, (byte)0, (byte)0);
-                    (s.Children[3] as ColorAnimation).To = Color.FromArgb(TopBottomOpacity, (byte)0, (byte)0, (byte)0);
-                    (s.Children[4] as ColorAnimation).To = Color.FromArgb((byte)32, (byte)0, (byte)0, (byte)0);
+                    (s.Children[0] as ColorAnimation).To = Color.FromArgb((byte)MiddleOpacity, 0, 0, 0);
+                    (s.Children[1] as ColorAnimation).To = Color.FromArgb(TopBottomOpacity, 0, 0, 0);
+                    (s.Children[2] as ColorAnimation).To = Color.FromArgb((byte)Math.Max(MiddleOpacity, TopBottomOpacity), 0, 0, 0);
+                    (s.Children[3] as ColorAnimation).To = Color.FromArgb(TopBottomOpacity, 0, 0, 0);
+                    (s.Children[4] as ColorAnimation).To = Color.FromArgb(32, 0, 0, 0);
 
                     s.Begin();
                 }
@@ -1821,7 +1821,7 @@ namespace WPFExplorer
                     imgEditMode.Source = new BitmapImage(new Uri(@"images/editmode.png", UriKind.Relative));
 
                     Resources["foregroundColor"] = new SolidColorBrush(Colors.Black);
-                    Resources["SelectedColor"] = new SolidColorBrush(Color.FromArgb((byte)255, (byte)75, (byte)75, (byte)75));
+                    Resources["SelectedColor"] = new SolidColorBrush(Color.FromArgb(255, 75, 75, 75));
                     Resources["imgArrow"] = new BitmapImage(new Uri(@"images/arrow_b.png", UriKind.Relative));
                     Resources["imgParentFolder"] = new BitmapImage(new Uri(@"images/parentfolder_b.png", UriKind.Relative));
                     Resources["imgNewTab"] = new BitmapImage(new Uri(@"images/newtab_b.png", UriKind.Relative));
@@ -1872,7 +1872,7 @@ namespace WPFExplorer
                     imgEditMode.Source = new BitmapImage(new Uri(@"images/weditmode.png", UriKind.Relative));
 
                     Resources["foregroundColor"] = new SolidColorBrush(Colors.White);
-                    Resources["SelectedColor"] = new SolidColorBrush(Color.FromArgb((byte)255, (byte)200, (byte)200, (byte)200));
+                    Resources["SelectedColor"] = new SolidColorBrush(Color.FromArgb(255, 200, 200, 200));
                     Resources["imgArrow"] = new BitmapImage(new Uri(@"images/arrow.png", UriKind.Relative));
                     Resources["imgParentFolder"] = new BitmapImage(new Uri(@"images/parentfolder.png", UriKind.Relative));
                     Resources["imgNewTab"] = new BitmapImage(new Uri(@"images/newtab.png", UriKind.Relative));
