@@ -1296,7 +1296,7 @@ namespace WPFExplorer
 
                         workaroundCanResize = false;
                     }
-                    ((((btnRestoreDown.Content as System.Windows.Controls.Border).Child as System.Windows.Controls.Image))).Source = instance.Resources["imgMaximize"] as BitmapImage;
+                    ((btnRestoreDown.Content as Border).Child as Image).Source = instance.Resources["imgMaximize"] as BitmapImage;
                     mainBorder.BorderThickness = new Thickness(2);
 
                     mainBorder.Padding = new Thickness(0);
@@ -1312,7 +1312,7 @@ namespace WPFExplorer
                     ResizeMode = ResizeMode.CanResize;
                     workaroundCanResize = false;
                 }
-                ((((btnRestoreDown.Content as System.Windows.Controls.Border).Child as System.Windows.Controls.Image))).Source = instance.Resources["imgRestoreDown"] as BitmapImage;
+                ((btnRestoreDown.Content as Border).Child as Image).Source = instance.Resources["imgRestoreDown"] as BitmapImage;
                 // Right after leaving fullscreen the padding is left unchanged once and resizing
                 // is re-enabled at the following size change.
                 if (!workaroundJustExitedFullscreen)
@@ -1898,11 +1898,11 @@ namespace WPFExplorer
             }
             if (WindowState == WindowState.Maximized)
             {
-                ((((btnRestoreDown.Content as System.Windows.Controls.Border).Child as System.Windows.Controls.Image))).Source = instance.Resources["imgRestoreDown"] as BitmapImage;
+                ((btnRestoreDown.Content as Border).Child as Image).Source = instance.Resources["imgRestoreDown"] as BitmapImage;
             }
             else
             {
-                ((((btnRestoreDown.Content as System.Windows.Controls.Border).Child as System.Windows.Controls.Image))).Source = instance.Resources["imgMaximize"] as BitmapImage;
+                ((btnRestoreDown.Content as Border).Child as Image).Source = instance.Resources["imgMaximize"] as BitmapImage;
             }
         }
 
