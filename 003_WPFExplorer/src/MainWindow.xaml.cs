@@ -615,8 +615,8 @@ namespace WPFExplorer
                 // taskbar pinning is supported.
                 SetCurrentProcessExplicitAppUserModelID("ImmersiveExplorerExt");
             }
-            string folderNet = FSNavigator.MyComputer;
-            string fileNet = null;
+            string startFolder = FSNavigator.MyComputer;
+            string startFileName = null;
             if (App.args.Length > 0)
             {
                 string param1 = App.args[0];
@@ -627,23 +627,23 @@ namespace WPFExplorer
                     string opentype = param1.Substring(param1.IndexOf(':') + 1);
                     if (opentype == "Documents")
                     {
-                        folderNet = FSNavigator.pathMyDocuments;
+                        startFolder = FSNavigator.pathMyDocuments;
                     }
                     else if (opentype == "Pictures")
                     {
-                        folderNet = FSNavigator.pathMyPictures;
+                        startFolder = FSNavigator.pathMyPictures;
                     }
                     else if (opentype == "Music")
                     {
-                        folderNet = FSNavigator.pathMyMusic;
+                        startFolder = FSNavigator.pathMyMusic;
                     }
                     else if (opentype == "Videos")
                     {
-                        folderNet = FSNavigator.pathMyVideos;
+                        startFolder = FSNavigator.pathMyVideos;
                     }
                     else if (opentype == "Downloads")
                     {
-                        folderNet = FSNavigator.pathMyDownloads;
+                        startFolder = FSNavigator.pathMyDownloads;
                     }
                 }
                 else
@@ -653,27 +653,27 @@ namespace WPFExplorer
                     param1 = param1.Trim(new[] { '"' });
                     if (Directory.Exists(param1))
                     {
-                        folderNet = param1;
+                        startFolder = param1;
                     }
                     else if (File.Exists(param1))
                     {
                         // For a file argument, its folder is opened and the file is then selected
                         // and opened.
                         FileInfo fileInfo = new FileInfo(param1);
-                        folderNet = fileInfo.DirectoryName;
-                        fileNet = fileInfo.Name;
+                        startFolder = fileInfo.DirectoryName;
+                        startFileName = fileInfo.Name;
                     }
                 }
             }
-            currentTabFS.NavigateTo(folderNet);
-            if (fileNet != null)
+            currentTabFS.NavigateTo(startFolder);
+            if (startFileName != null)
             {
                 object selected = null;
                 // Only FSFile items are matched by name; if none matches, the selection is set to
                 // null and OpenItem does nothing.
                 foreach (object listBoxItem in currentTabLbFiles.Items)
                 {
-                    if (listBoxItem is FSFile && ((FSFile)listBoxItem).FName == fileNet)
+                    if (listBoxItem is FSFile && ((FSFile)listBoxItem).FName == startFileName)
                     {
                         selected = listBoxItem;
                         break;
