@@ -3970,23 +3970,23 @@ namespace WPFExplorer
         private void btnChangeView_Click(object sender, RoutedEventArgs e)
         {
             MetroMenu p = new MetroMenu(this);
-            Action i = btnBiggerTiles;
-            Action j = btnSmallerTiles;
+            Action biggerTiles = btnBiggerTiles;
+            Action smallerTiles = btnSmallerTiles;
             if (TileZoomLevel >= 5)
             {
-                i = null;
+                biggerTiles = null;
             }
             else if (TileZoomLevel <= 0)
             {
-                j = null;
+                smallerTiles = null;
             }
             if (listView)
             {
-                i = null;
-                j = null;
+                biggerTiles = null;
+                smallerTiles = null;
             }
-            p.AddItem(UI.getText("BIGGERTILES"), i, false);
-            p.AddItem(UI.getText("SMALLERTILES"), j, false);
+            p.AddItem(UI.getText("BIGGERTILES"), biggerTiles, false);
+            p.AddItem(UI.getText("SMALLERTILES"), smallerTiles, false);
             p.AddItem(UI.getText("VERTICALSCROLLING"), btnScrollVertical, verticalScrolling);
             p.AddItem(UI.getText("HORIZONTALSCROLLLING"), (listView ? null : (Action)btnScrollHorizontal), !verticalScrolling);
             p.AddItem(UI.getText("VIEWASTILES"), btnViewAsTiles, (!listViewAutomatic && !_listView));
