@@ -4060,16 +4060,16 @@ namespace WPFExplorer
         {
             get
             {
-                bool verticalScrolling2 = listView || _verticalScrolling;
-                if ((verticalScrolling2 != _cachedverticalScrolling))
+                bool vertical = listView || _verticalScrolling;
+                if (vertical != _cachedverticalScrolling)
                 {
-                    _cachedverticalScrolling = verticalScrolling2;
+                    _cachedverticalScrolling = vertical;
                     if (currentTabLbFiles.panel != null)
                     {
                         currentTabLbFiles.panel.refreshScrollingOrientation();
                     }
                 }
-                return verticalScrolling2;
+                return vertical;
             }
             set
             {
