@@ -1962,25 +1962,25 @@ namespace WPFExplorer
                 wallpaperPath = blurWallPath;
             }
 
-            BitmapImage src2 = new BitmapImage();
-            src2.BeginInit();
+            BitmapImage wallpaperImage = new BitmapImage();
+            wallpaperImage.BeginInit();
             FileStream file = null;
             // The file is read through a stream with OnLoad caching and closed right after, so the
             // wallpaper file is not locked and can be overwritten later.
             if (File.Exists(wallpaperPath))
             {
                 file = File.OpenRead(wallpaperPath);
-                src2.StreamSource = file;
+                wallpaperImage.StreamSource = file;
             }
             else
             {
                 return;
             }
-            src2.CacheOption = BitmapCacheOption.OnLoad;
+            wallpaperImage.CacheOption = BitmapCacheOption.OnLoad;
             try
             {
-                src2.EndInit();
-                src2.Freeze();
+                wallpaperImage.EndInit();
+                wallpaperImage.Freeze();
             }
             finally
             {
@@ -1989,7 +1989,7 @@ namespace WPFExplorer
                     file.Close();
                 }
             }
-            imgBrushWallpaper.ImageSource = src2;
+            imgBrushWallpaper.ImageSource = wallpaperImage;
             if (animateWallpaper)
             {
                 ((Storyboard)img2.Resources["animChange2"]).Begin();
@@ -2016,8 +2016,8 @@ namespace WPFExplorer
             {
                 w = 800;
             }
-            int h2 = (int)(w / ratio);
-            var rtb = new RenderTargetBitmap(w, h2, 96, 96, PixelFormats.Default);
+            int h = (int)(w / ratio);
+            var rtb = new RenderTargetBitmap(w, h, 96, 96, PixelFormats.Default);
             var dv = new DrawingVisual();
             BlurEffect be = new BlurEffect();
             // A radius of 128 at this size removes all detail; the blur is what keeps text
