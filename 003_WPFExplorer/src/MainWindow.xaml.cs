@@ -2173,7 +2173,7 @@ namespace WPFExplorer
             if (currentTabFS.CurrentPath == FSNavigator.MyComputer)
             {
                 spFullPath.Children.Clear();
-                Button b = CreateLocationBarButton(UI.getText("MYCOMPUTER"), "mycomputer");
+                Button b = CreateLocationBarButton(UI.getText("MYCOMPUTER"), FSNavigator.MyComputer);
                 title = b.Content as string;
                 spFullPath.Children.Add(b);
             }
@@ -4593,7 +4593,7 @@ namespace WPFExplorer
                 btnTileView.IsEnabled = false;
                 btnListView.IsEnabled = true;
             }
-            if (currentTabFS.CurrentPath == "mycomputer")
+            if (currentTabFS.CurrentPath == FSNavigator.MyComputer)
             {
                 btnAutoView.IsEnabled = false;
                 btnTileView.IsEnabled = false;
