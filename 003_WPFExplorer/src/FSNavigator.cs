@@ -330,7 +330,7 @@ namespace WPFExplorer
 
             this.fsWatcher = null;
 
-            if (CurrentPath != "mycomputer")
+            if (CurrentPath != MyComputer)
             {
                 this.fsWatcher = new FSWatcher();
                 this.fsWatcher.watchFolder(CurrentPath);
@@ -518,22 +518,22 @@ namespace WPFExplorer
 
             FSNavigator.mp.currentTabLbFiles.Items.SortDescriptions.Clear();
 
-            List<string> fileSysEntries = new List<string>(dirs);
-            List<FSFolder> foldersToAddLater = new List<FSFolder>(fileSysEntries.Count);
+            List<string> folderEntries = new List<string>(dirs);
+            List<FSFolder> foldersToAddLater = new List<FSFolder>(folderEntries.Count);
 
             // Sorting by name
             if (FSNavigator.mp.currentSort == SortType.Name || FSNavigator.mp.currentSort == SortType.Type)
             {
-                fileSysEntries.Sort(Sorting.compareText);
+                folderEntries.Sort(Sorting.compareText);
 
                 if (FSNavigator.mp.currentSortDirection == SortDirection.Descending)
                 {
-                    fileSysEntries.Reverse();
+                    folderEntries.Reverse();
                 }
             }
 
             // Directories
-            foreach (string d in fileSysEntries)
+            foreach (string d in folderEntries)
             {
                 DirectoryInfo di = new DirectoryInfo(d);
                 
@@ -563,33 +563,33 @@ namespace WPFExplorer
 
             IEnumerable<string> files = Directory.EnumerateFiles(newpath);
             FolderStyleDetector folderStyleDetector = new FolderStyleDetector();
-            List<string> fileSysEntries2 = new List<string>(files);
-            List<FSFile> filesToAddLater = new List<FSFile>(fileSysEntries2.Count);
+            List<string> fileEntries = new List<string>(files);
+            List<FSFile> filesToAddLater = new List<FSFile>(fileEntries.Count);
 
             // Sorting by name
             if (FSNavigator.mp.currentSort == SortType.Name)
             {
-                fileSysEntries2.Sort(Sorting.compareText);
+                fileEntries.Sort(Sorting.compareText);
 
                 if (FSNavigator.mp.currentSortDirection == SortDirection.Descending)
                 {
-                    fileSysEntries2.Reverse();
+                    fileEntries.Reverse();
                 }
             }
 
             // Sorting files by extension
             if (FSNavigator.mp.currentSort == SortType.Type)
             {
-                fileSysEntries2.Sort(Sorting.compareFileNameExtension);
+                fileEntries.Sort(Sorting.compareFileNameExtension);
 
                 if (FSNavigator.mp.currentSortDirection == SortDirection.Descending)
                 {
-                    fileSysEntries2.Reverse();
+                    fileEntries.Reverse();
                 }
             }
 
             // Adding files
-            foreach (string f in fileSysEntries2)
+            foreach (string f in fileEntries)
             {
                 FileInfo fi = new FileInfo(f);
                 // Same rule as folders. With HiddenVisible, hidden desktop.ini, thumbs.db and
@@ -864,7 +864,7 @@ namespace WPFExplorer
                                 }
                                 catch (Exception) { }
                             }
-                            var drive2 = new FSFolder() { fsnav = this, fullname = drivename, FName = drivename.TrimEnd(new[] { '\\' }) + " " + volumelabel + " Drive" };
+                            var driveFolder = new FSFolder() { fsnav = this, fullname = drivename, FName = drivename.TrimEnd(new[] { '\\' }) + " " + volumelabel + " Drive" };
                             FSDrive dr = new FSDrive() { Fsfolder = new FSFolder() { fsnav = this, fullname = drivename, FName = drivename.TrimEnd(new[] { '\\' }) }, format = format, capacity = capacity, freespace = freespace, drivename = volumelabel, type = type };
                             this.FSDrivesCurrent.Add(dr);
                             if (bNeedToAddDrivesSep)
@@ -872,7 +872,7 @@ namespace WPFExplorer
                                 lb.Add(new ListBoxItem() { IsEnabled = false, Content = new Separator() { header = UI.getText("DRIVES") } });
                                 bNeedToAddDrivesSep = false;
                             }
-                            lb.Add(new FolderViewModel() { isLeftPanel = true, Fsfolder = drive2 });
+                            lb.Add(new FolderViewModel() { isLeftPanel = true, Fsfolder = driveFolder });
                         }
                     }
 
@@ -1048,17 +1048,17 @@ namespace WPFExplorer
                 // The favorites are scanned a second time so that files are listed in their own
                 // section after all folders. Entries that are neither a folder nor a file never
                 // show up.
-                bool bNeedToAddSep2 = true;
+                bool bNeedToAddFilesSep = true;
                 foreach (KeyValuePair<string, string> fav in favoriteFolders.entries)
                 {
                     string fullname = fav.Key;
 
                     if (File.Exists(fullname))
                     {
-                        if (bNeedToAddSep2)
+                        if (bNeedToAddFilesSep)
                         {
                             FSNavigator.mp.currentTabLbFiles.Items.Add(new Separator() { header = "Favorite Files" });
-                            bNeedToAddSep2 = false;
+                            bNeedToAddFilesSep = false;
                         }
 
                         FileInfo fileInfo = new FileInfo(fullname);
