@@ -423,10 +423,9 @@ namespace WPFExplorer
                 FolderViewModel fvm = null;
                 lock (list)
                 {
-                    int max = list.Count;
                     // get random img
-                    max = new Random().Next(0, max);
-                    fvm = list[max];
+                    int index = new Random().Next(0, list.Count);
+                    fvm = list[index];
                     list.Remove(fvm);
                 }
 
@@ -784,10 +783,10 @@ namespace WPFExplorer
             // Files of the current tab come first. The flag starts true, so a pass handles only
             // current-tab files. A pass that finds none of them sets it false, and the next pass
             // handles the remaining files. An empty queue resets it to true before sleeping.
-            bool processInProgress = true;
+            bool currentTabOnly = true;
             while (true)
             {
-                int numOfWin = 0;
+                int numCurrentTab = 0;
                 for (int i = 0; i < list.Count; i++)
                 {
                     if (!MainWindow.instance.running)
@@ -802,23 +801,23 @@ namespace WPFExplorer
                     if (fileViewModel.FsFile.fsnav == MainWindow.instance.currentTabFS)
                     {
                         // priority this
-                        numOfWin++;
-                        processInProgress = true;
+                        numCurrentTab++;
+                        currentTabOnly = true;
                         work(fileViewModel, true);
                         // work removed this item from the list, so the same index now holds the
                         // next item.
                         i--;
                     }
-                    else if (!processInProgress)
+                    else if (!currentTabOnly)
                     {
                         work(fileViewModel, true);
                         i--;
                     }
                 }
 
-                if (numOfWin == 0)
+                if (numCurrentTab == 0)
                 {
-                    processInProgress = false;
+                    currentTabOnly = false;
                 }
 
                 if (!MainWindow.instance.running)
@@ -826,7 +825,7 @@ namespace WPFExplorer
 
                 if (list.Count == 0)
                 {
-                    processInProgress = true;
+                    currentTabOnly = true;
                     wait.Reset();
                     if (list.Count == 0)
                         wait.WaitOne();
@@ -943,10 +942,10 @@ namespace WPFExplorer
                     {
                         if (shellObject == null)
                             shellObject = ShellObject.FromParsingName(Fullname);
-                        string t = (string)shellObject.Properties.GetProperty(shellObject.Properties.System.Title.PropertyKey).ValueAsObject;
-                        if (t != null)
+                        string title = (string)shellObject.Properties.GetProperty(shellObject.Properties.System.Title.PropertyKey).ValueAsObject;
+                        if (title != null)
                         {
-                            Fdescription = t;
+                            Fdescription = title;
                         }
                         descriptions[Fullname] = Fdescription;
                     }
