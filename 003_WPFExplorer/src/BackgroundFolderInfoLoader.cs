@@ -110,8 +110,8 @@ namespace WPFExplorer
                                             if (img3 != null)
                                                 break;
 
-                                            System.Windows.Size istdthmsz;
-                                            var newimg = ImageCacheManager.GetImageFromPath(file.FullName, ImageCacheManager.ImageSize.Thumbnail, out istdthmsz);
+                                            System.Windows.Size size;
+                                            var newimg = ImageCacheManager.GetImageFromPath(file.FullName, ImageCacheManager.ImageSize.Thumbnail, out size);
 
                                             if (img1 == null)
                                                 img1 = newimg;
@@ -135,9 +135,9 @@ namespace WPFExplorer
 
                         // Slots already filled from subfolders are kept; the folder's own files
                         // only fill the slots still empty.
-                        var files1 = d.EnumerateFiles();
+                        var dirFiles = d.EnumerateFiles();
                         var numImgFiles = 0;
-                        foreach (var file in files1)
+                        foreach (var file in dirFiles)
                         {
                             if (FSNavigator.isHiddenFile(file))
                                 continue;
@@ -170,7 +170,7 @@ namespace WPFExplorer
                                 // Reused as the running position among media files for the second
                                 // pass.
                                 numImgFiles = 0;
-                                foreach (var file in files1)
+                                foreach (var file in dirFiles)
                                 {
                                     if (FSNavigator.isHiddenFile(file))
                                         continue;
@@ -178,13 +178,13 @@ namespace WPFExplorer
                                     {
                                         if (numImgFiles == img1idx || numImgFiles == img2idx || numImgFiles == img3idx)
                                         {
-                                            System.Windows.Size istdthmsz;
+                                            System.Windows.Size size;
                                             if (img1 == null)
-                                                img1 = ImageCacheManager.GetImageFromPath(file.FullName, ImageCacheManager.ImageSize.Thumbnail, out istdthmsz);
+                                                img1 = ImageCacheManager.GetImageFromPath(file.FullName, ImageCacheManager.ImageSize.Thumbnail, out size);
                                             else if (img2 == null)
-                                                img2 = ImageCacheManager.GetImageFromPath(file.FullName, ImageCacheManager.ImageSize.Thumbnail, out istdthmsz);
+                                                img2 = ImageCacheManager.GetImageFromPath(file.FullName, ImageCacheManager.ImageSize.Thumbnail, out size);
                                             else if (img3 == null)
-                                                img3 = ImageCacheManager.GetImageFromPath(file.FullName, ImageCacheManager.ImageSize.Thumbnail, out istdthmsz);
+                                                img3 = ImageCacheManager.GetImageFromPath(file.FullName, ImageCacheManager.ImageSize.Thumbnail, out size);
                                         }
                                         numImgFiles++;
                                     }
