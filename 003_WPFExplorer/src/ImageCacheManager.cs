@@ -215,9 +215,9 @@ namespace WPFExplorer
                     // A cached entry is rechecked against the file's write time at most every 3 s,
                     // or every 30 s for thumbnails. If the time has changed, the entry is dropped
                     // and rebuilt.
-                    double x = 3;
-                    if (desiredSize == ImageSize.Thumbnail) x = 30;
-                    if (DateTime.Now - io.lastVerifModified > TimeSpan.FromSeconds(x))
+                    double recheckSeconds = 3;
+                    if (desiredSize == ImageSize.Thumbnail) recheckSeconds = 30;
+                    if (DateTime.Now - io.lastVerifModified > TimeSpan.FromSeconds(recheckSeconds))
                     {
 
                         if (File.GetLastWriteTimeUtc(path) != io.lastModified)
@@ -292,7 +292,7 @@ namespace WPFExplorer
                                         }
                                         bmp.EndInit();
                                         bmp.Freeze();
-                                        result = (BitmapSource)bmp;
+                                        result = bmp;
 
                                         ms.Dispose();
                                     }
@@ -371,11 +371,11 @@ namespace WPFExplorer
                     {
                         // Screen size decodes at 1024 px wide unless the known width is already
                         // smaller. An unknown width of 0 still asks for 1024.
-                        int h = 1024;
+                        int decodeWidth = 1024;
                         if (io.resolution.Width > 0 && io.resolution.Width < 1024)
-                            h = 0;
+                            decodeWidth = 0;
 
-                        result = loadImage(path, h, 0);
+                        result = loadImage(path, decodeWidth, 0);
                         if (result == null)
                         {
                             resolution = System.Windows.Size.Empty;
@@ -395,8 +395,8 @@ namespace WPFExplorer
                                 String dims = shellObj.Properties.GetProperty<String>(shellObj.Properties.System.Image.Dimensions.PropertyKey).Value.Trim(new char[] { '\u202A', '\u202C' });
                                 int iof = dims.IndexOf('x');
                                 int w = int.Parse(dims.Substring(0, iof - 1));
-                                int hs = int.Parse(dims.Substring(iof + 2));
-                                io.resolution = new System.Windows.Size(w, hs);
+                                int h = int.Parse(dims.Substring(iof + 2));
+                                io.resolution = new System.Windows.Size(w, h);
                             }
                             catch (Exception e)
                             {
@@ -413,36 +413,36 @@ namespace WPFExplorer
                     }
                     else
                     {
-                        int h = 0;
+                        int decodeWidth = 0;
                         Boolean doUpdateResolution = true;
                         ShellObject shellObj = null;
                         try
                         {
-                            int w2 = (int)io.resolution.Width;
-                            int h2 = (int)io.resolution.Height;
-                            if (w2 == 0)
+                            int width = (int)io.resolution.Width;
+                            int height = (int)io.resolution.Height;
+                            if (width == 0)
                             {
                                 shellObj = ShellObject.FromParsingName(path);
                                 String dims = shellObj.Properties.GetProperty<String>(shellObj.Properties.System.Image.Dimensions.PropertyKey).Value.Trim(new char[] { '\u202A', '\u202C' });
                                 int iof = dims.IndexOf('x');
-                                w2 = int.Parse(dims.Substring(0, iof - 1));
-                                h2 = int.Parse(dims.Substring(iof + 2));
-                                io.resolution = new System.Windows.Size(w2, h2);
+                                width = int.Parse(dims.Substring(0, iof - 1));
+                                height = int.Parse(dims.Substring(iof + 2));
+                                io.resolution = new System.Windows.Size(width, height);
                                 shellObj.Dispose();
                             }
                             // Widths over 4096 are decoded at 4096, and the true resolution is
                             // kept from the metadata. For tall images the width is scaled so the
                             // height comes out near 4096, for example 3000 by 6000 gives 2048,
                             // and the true resolution is kept as well.
-                            if (w2 > 4096)
+                            if (width > 4096)
                             {
-                                h = 4096;
+                                decodeWidth = 4096;
                                 doUpdateResolution = false;
                             }
 
-                            if (h2 > 4096 && h2 > w2)
+                            if (height > 4096 && height > width)
                             {
-                                h = (int)Math.Ceiling((((double)w2) / ((double)h2)) * 4096);
+                                decodeWidth = (int)Math.Ceiling((((double)width) / ((double)height)) * 4096);
                                 doUpdateResolution = false;
                             }
                         }
@@ -451,7 +451,7 @@ namespace WPFExplorer
                             if (shellObj != null)
                                 shellObj.Dispose();
                         }
-                        result = loadImage(path, h, 0);
+                        result = loadImage(path, decodeWidth, 0);
                         if (result == null)
                         {
                             resolution = System.Windows.Size.Empty;
