@@ -70,7 +70,7 @@ namespace WPFExplorer
                         }
                     }
 
-                    if (col.A > (Byte)200)
+                    if (col.A > 200)
                         return WhiteBrush;
                     return BlackBrush;
                 }
