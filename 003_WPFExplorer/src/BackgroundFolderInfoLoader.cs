@@ -17,7 +17,7 @@ namespace WPFExplorer
 
         static ManualResetEvent wait = new ManualResetEvent(false);
         static List<FolderViewModel> list = new List<FolderViewModel>();
-        public static Thread t = new Thread(new ThreadStart(run));
+        public static Thread t = new Thread(run);
 
         public static void Start()
         {
