@@ -68,20 +68,20 @@ namespace WPFExplorer.CustomPanels
             }
 
             // Check for changed layout
-            bool flag = false;
+            bool updateAnim = false;
             if (!animated)
             {
                 foreach (UIElement child in this.InternalChildren)
                 {
                     if (startPositions.ContainsKey(child))
                     {
-                        Rect s = startPositions[child];
+                        Rect start = startPositions[child];
                         // Throws KeyNotFoundException if a child has no target yet, so
                         // AnimatedArrange must run for every child before arrange.
-                        Rect v = finalPositions[child];
-                        if (s.Left != v.Left || s.Top != v.Top || s.Width != v.Width || s.Height != v.Height)
+                        Rect final = finalPositions[child];
+                        if (start.Left != final.Left || start.Top != final.Top || start.Width != final.Width || start.Height != final.Height)
                         {
-                            flag = true;
+                            updateAnim = true;
                             break;
                         }
                     }
@@ -89,7 +89,7 @@ namespace WPFExplorer.CustomPanels
             }
 
             // start animation if needed
-            if (flag)
+            if (updateAnim)
             {
                 animated = true;
                 IsAnimating = true;
@@ -100,38 +100,38 @@ namespace WPFExplorer.CustomPanels
                 endTime = lastUpdate.AddMilliseconds(this.Duration.TotalMilliseconds);
             }
 
-            double d = (endTime - now).TotalMilliseconds;
-            double e = (now - startTime).TotalMilliseconds;
-            // With time 1 every child lands exactly on its target and opacity becomes 1.
-            double time = 1; // no animation default
+            double remainingTime = (endTime - now).TotalMilliseconds;
+            double currentTime = (now - startTime).TotalMilliseconds;
+            // With currentAnim 1 every child lands exactly on its target and opacity becomes 1.
+            double currentAnim = 1; // no animation default
 
-            if (d > 0)
+            if (remainingTime > 0)
             {
                 // Eased fraction in 0..1, e.g. 150 ms into 300 ms gives 0.5.
-                time = getCurrentValue(e, 0, 1, Duration.TotalMilliseconds);
+                currentAnim = getCurrentValue(currentTime, 0, 1, Duration.TotalMilliseconds);
             }
 
             // calculates positions for each element
             foreach (UIElement child in this.InternalChildren)
             {
-                if (flag)
+                if (updateAnim)
                 {
                     // Records the new targets so the next pass sees no change and does not
                     // restart.
                     startPositions[child] = finalPositions[child];
                 }
                 // calculates intermediate position of child
-                Rect f = finalPositions[child];
-                Rect w = currentPositions[child];
+                Rect final = finalPositions[child];
+                Rect last = currentPositions[child];
                 // Blends from the current rectangle, not the start, so each frame moves a further
                 // share of the remaining gap.
-                double cX = ((f.Left - w.Left) * time) + w.Left;
-                double cY = ((f.Top - w.Top) * time) + w.Top;
-                double cWidth = ((f.Width - w.Width) * time) + w.Width;
-                double cHeight = ((f.Height - w.Height) * time) + w.Height;
+                double cX = ((final.Left - last.Left) * currentAnim) + last.Left;
+                double cY = ((final.Top - last.Top) * currentAnim) + last.Top;
+                double cWidth = ((final.Width - last.Width) * currentAnim) + last.Width;
+                double cHeight = ((final.Height - last.Height) * currentAnim) + last.Height;
                 Rect cCurrent = new Rect(cX, cY, cWidth, cHeight);
                 if (child.Opacity != 1)
-                    child.Opacity = time;
+                    child.Opacity = currentAnim;
                 child.Arrange(cCurrent);
                 currentPositions[child] = cCurrent;
             }
@@ -139,7 +139,7 @@ namespace WPFExplorer.CustomPanels
 
             // Removed first so the handler is attached at most once however often arrange runs.
             CompositionTarget.Rendering -= CompositionTarget_Rendering;
-            if (d > 0)
+            if (remainingTime > 0)
             {
                 // Forces another arrange on each rendered frame until the end time passes.
                 CompositionTarget.Rendering += CompositionTarget_Rendering;
