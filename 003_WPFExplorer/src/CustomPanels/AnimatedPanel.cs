@@ -61,7 +61,7 @@ namespace WPFExplorer.CustomPanels
 		protected override Size ArrangeOverride(Size finalSize)
 		{			
 			DateTime now = DateTime.Now;
-			Rect off_screen = new Rect(0, -10, itemWidth, (double)itemHeight);
+			Rect off_screen = new Rect(0, -10, itemWidth, itemHeight);
 
 			foreach (UIElement child in InternalChildren)
 			{
