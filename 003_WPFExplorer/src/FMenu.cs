@@ -38,9 +38,9 @@ namespace WPFExplorer
             double relX = relativePoint.X;
             // Distance from the window bottom to the element top, used with SetBottom so the menu
             // grows upward ending at the element.
-            double relY = instance.Height - relativePoint.Y;
+            double bottomMargin = instance.Height - relativePoint.Y;
             // Element bottom, so a menu shown below starts right under it.
-            double relY1 = relativePoint.Y + element.RenderSize.Height;
+            double topMargin = relativePoint.Y + element.RenderSize.Height;
             layer.Background = new SolidColorBrush(Colors.Transparent);
             layer.MouseDown += new MouseButtonEventHandler(layer_MouseDown);
             Border b = new Border();
@@ -51,9 +51,9 @@ namespace WPFExplorer
 
             Canvas.SetLeft(b, relX);
             if (below)
-                Canvas.SetTop(b, relY1);
+                Canvas.SetTop(b, topMargin);
             else
-                Canvas.SetBottom(b, relY);
+                Canvas.SetBottom(b, bottomMargin);
         }
 
         void layer_MouseDown(object sender, MouseButtonEventArgs e)
