@@ -27,8 +27,7 @@ namespace WPFExplorer
             foreach(String s in Directory.EnumerateFiles(path, "*.lang"))
             {
                 LanguageListBoxItem item = new LanguageListBoxItem();
-                String filename = System.IO.Path.GetFileName(s);
-                item.FullName = filename;
+                item.FullName = System.IO.Path.GetFileName(s);
                 item.Code = Path.GetFileNameWithoutExtension(s);
                 item.Installed = true;
                 list.Add(item);
