@@ -191,7 +191,7 @@ namespace WPFExplorer
         if (_fsfile.IsImageOrVideo)
         {
           // Video and JPEG-family files share the darkest fill; other image types get lighter
-          // greys or the magenta fallback at line 178.
+          // greys or the magenta fallback below.
           if (_fsfile.IsVideo)
           {
             return new SolidColorBrush(Color.FromArgb(200, 30, 30, 30));
