@@ -14,16 +14,16 @@ namespace WPFExplorer
     {
 
         public static void Resize(String filename, String saveTo){
-            int h = 1024;
-            int h2 = h;
+            int maxWidth = 1024;
+            int decodeWidth = maxWidth;
             Microsoft.WindowsAPICodePack.Shell.ShellObject shellObj = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(filename);
-            int w;
+            int width;
             try
             {
                 String dims = shellObj.Properties.GetProperty<String>(shellObj.Properties.System.Image.Dimensions.PropertyKey).Value.Trim(new char[] { '\u202A', '\u202C' });
-                int iof = dims.IndexOf('x');
-                w = int.Parse(dims.Substring(0, iof - 1));
-                int hs = int.Parse(dims.Substring(iof + 2));
+                int xIndex = dims.IndexOf('x');
+                width = int.Parse(dims.Substring(0, xIndex - 1));
+                int height = int.Parse(dims.Substring(xIndex + 2));
             }
             finally
             {
@@ -31,13 +31,13 @@ namespace WPFExplorer
             }
             // The width-1024 rule matches the cache's screen size. The decoded height follows the
             // aspect ratio.
-            if (w > 0 && w < h)
-                h2 = 0;
+            if (width > 0 && width < maxWidth)
+                decodeWidth = 0;
 
-            BitmapSource result = ImageCacheManager.loadImage(filename, h2, 0);
+            BitmapSource result = ImageCacheManager.loadImage(filename, decodeWidth, 0);
             JpegBitmapEncoder encoder = new JpegBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(result));
-            System.IO.FileStream outFileStream = System.IO.File.Create(@saveTo);
+            System.IO.FileStream outFileStream = System.IO.File.Create(saveTo);
             try
             {
                 encoder.Save(outFileStream);
