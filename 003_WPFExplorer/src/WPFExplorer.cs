@@ -286,20 +286,20 @@ namespace WPFExplorer
 
                 if(tokens.Length>1)
                 {
-                    var second_token = tokens[0];
+                    var folderPath = tokens[0];
                         // Folder prefixes are stored as placeholders so the file stays valid when
                         // the profile or public folder path differs.
-                        if (second_token.StartsWith("%userprofile%"))
+                        if (folderPath.StartsWith("%userprofile%"))
                         {
-                            second_token = ReplaceBeginningOfString(second_token, "%userprofile%", FSNavigator.pathPersonalFolders);
+                            folderPath = ReplaceBeginningOfString(folderPath, "%userprofile%", FSNavigator.pathPersonalFolders);
                         }
-                        if (second_token.StartsWith("%public%"))
+                        if (folderPath.StartsWith("%public%"))
                         {
-                            second_token = ReplaceBeginningOfString(second_token, "%public%", FSNavigator.pathSharedFolders);
+                            folderPath = ReplaceBeginningOfString(folderPath, "%public%", FSNavigator.pathSharedFolders);
                         }
                     
                         // A repeated path keeps the value of its last line.
-                        entries[second_token] = tokens[1];
+                        entries[folderPath] = tokens[1];
                 }
             }
             
