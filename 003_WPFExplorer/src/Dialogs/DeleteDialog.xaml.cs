@@ -46,14 +46,14 @@ namespace WPFExplorer.Dialogs
 		{
 			// Recycle bin is preselected in the constructor, so permanent deletion only happens
 			// when the user picks it.
-			bool delete = rbDeletePermanently.IsChecked.Value;
+			bool permanent = rbDeletePermanently.IsChecked.Value;
 			// All controls are disabled first so a second click cannot start another delete while
 			// deleteSelectedItems runs.
 			btnClose.IsEnabled = false;
 			btnDelete.IsEnabled = false;
 			rbDeletePermanently.IsEnabled = false;
 			rbRecycleBin.IsEnabled = false;
-			MainWindow.instance.deleteSelectedItems(delete);
+			MainWindow.instance.deleteSelectedItems(permanent);
 			Close();
 		}
 	}
