@@ -150,11 +150,11 @@ namespace WPFExplorer.Dialogs
 		public void DisplayTouchKeyboard()
 		{
 			// TabTip is launched only if it exists at the usual Program Files path.
-			string progFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)
+			string tabTipPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)
 					+ "\\Common Files\\microsoft shared\\ink\\TabTip.exe";
-			if (File.Exists(progFiles))
+			if (File.Exists(tabTipPath))
 			{
-				System.Diagnostics.Process.Start(progFiles);
+				System.Diagnostics.Process.Start(tabTipPath);
 			}
 			Storyboard sb = mainSP.Resources["sb"] as Storyboard;
 			(sb.Children[0] as DoubleAnimation).To = MainWindow.instance.Height;
