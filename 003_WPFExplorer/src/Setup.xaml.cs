@@ -210,15 +210,15 @@ namespace WPFExplorer
 
         private void btnAgree_Click(object sender, RoutedEventArgs e)
         {
-            Storyboard sb2 = spAgreement.Resources["sbAgreementOut"] as Storyboard;
+            Storyboard sbOut = spAgreement.Resources["sbAgreementOut"] as Storyboard;
             // The panels swap only after the slide-out finishes.
-            sb2.Completed += sb2_Completed;
-            sb2.Begin();
+            sbOut.Completed += sbAgreementOut_Completed;
+            sbOut.Begin();
 
         }
 
 
-        void sb2_Completed(object sender, EventArgs e)
+        void sbAgreementOut_Completed(object sender, EventArgs e)
         {
             spAgreement.Visibility = Visibility.Collapsed;
             spSetupOptions.Visibility = Visibility.Visible;
@@ -254,10 +254,10 @@ namespace WPFExplorer
             else
             {
 
-                Storyboard sb2 = spSetupOptions.Resources["sbSetupOptionsOut"] as Storyboard;
+                Storyboard sbOut = spSetupOptions.Resources["sbSetupOptionsOut"] as Storyboard;
                 // The panel swaps and the install or uninstall run only after the slide-out
                 // finishes.
-                sb2.Completed += (object s, EventArgs ea) =>
+                sbOut.Completed += (object s, EventArgs ea) =>
                 {
                     spSetupOptions.Visibility = Visibility.Collapsed;
                     if (sender == btnInstall)
@@ -281,7 +281,7 @@ namespace WPFExplorer
                     spInstallFinished.Visibility = Visibility.Visible;
                     (spInstallFinished.Resources["sbInstallFinished"] as Storyboard).Begin();
                 };
-                sb2.Begin();
+                sbOut.Begin();
             }
         }
 
