@@ -144,7 +144,6 @@ namespace WPFExplorer
                 this.Dispatcher.Invoke(new Action(() =>
                 {
                     this.pb.Visibility = Visibility.Collapsed;
-                    FSFile f = this.DataContext as FSFile;
                     this.tbSHA1.Text = sSha1;
                     this.tbSHA256.Text = sSha256;
                     this.tbMD5.Text = sMd5;
@@ -200,29 +199,29 @@ namespace WPFExplorer
         {
             // The same handler serves all four links; sender picks which text is copied, and any
             // other sender copies nothing.
-            string t = "";
+            string text = "";
             if (sender == hpMD5)
-                t = tbMD5.Text;
+                text = tbMD5.Text;
             else if (sender == hpSHA1)
-                t = tbSHA1.Text;
+                text = tbSHA1.Text;
             else if (sender == hpSHA256)
-                t = tbSHA256.Text;
+                text = tbSHA256.Text;
             else if (sender == hpName)
-                t = tbName.Text;
+                text = tbName.Text;
             else
                 return;
-            Utils.copyToClipboard(t);
+            Utils.copyToClipboard(text);
 
             string msg = "";
 
             if (sender == hpMD5)
-                msg = UI.getText("TEXTCOPIED").Replace("%text%","MD5")+"\r\n"+t;
+                msg = UI.getText("TEXTCOPIED").Replace("%text%","MD5")+"\r\n"+text;
             else if (sender == hpSHA1)
-                msg = UI.getText("TEXTCOPIED").Replace("%text%", "SHA1") + "\r\n" + t;
+                msg = UI.getText("TEXTCOPIED").Replace("%text%", "SHA1") + "\r\n" + text;
             else if (sender == hpSHA256)
-                msg = UI.getText("TEXTCOPIED").Replace("%text%", "SHA256") + "\r\n" + t;
+                msg = UI.getText("TEXTCOPIED").Replace("%text%", "SHA256") + "\r\n" + text;
             else if (sender == hpName)
-                msg = UI.getText("TEXTCOPIED").Replace("%text%", "File name") + "\r\n" + t;
+                msg = UI.getText("TEXTCOPIED").Replace("%text%", "File name") + "\r\n" + text;
             System.Windows.MessageBox.Show(msg, "", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         private void btnOpenProperties_Click(object sender, RoutedEventArgs e)
