@@ -50,7 +50,7 @@ namespace WPFExplorer
  
 
 
-            return (IntPtr)0;
+            return IntPtr.Zero;
         }
 
 
