@@ -77,7 +77,7 @@ namespace WPFExplorer
                 if (invalid.Contains(c))
                 {
                     valid = false;
-                    tbWarning.Text = UI.getText("FILENAMEFORBIDDENCHARFOLDER") + " " + (c).ToString();
+                    tbWarning.Text = UI.getText("FILENAMEFORBIDDENCHARFOLDER") + " " + c.ToString();
                     break;
                 }
             }
@@ -131,7 +131,7 @@ namespace WPFExplorer
             // Animates MinHeight up to the main window height so the dialog takes the whole window
             // while the keyboard is shown.
             System.Windows.Media.Animation.Storyboard sbTouchKeyboard = mainSP.Resources["sb"] as System.Windows.Media.Animation.Storyboard;
-            ((sbTouchKeyboard.Children[0] as System.Windows.Media.Animation.DoubleAnimation)).To = MainWindow.instance.Height;
+            (sbTouchKeyboard.Children[0] as System.Windows.Media.Animation.DoubleAnimation).To = MainWindow.instance.Height;
             sbTouchKeyboard.Begin();
         }
         private void tbName_TouchUp_1(object sender, TouchEventArgs e)
