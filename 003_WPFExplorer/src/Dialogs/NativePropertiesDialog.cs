@@ -29,9 +29,8 @@ namespace WPFExplorer.Dialogs
 				}
 				else
 				{
-					Shell32.IShellDispatch5 shell5;
 					Type shell5Type = Type.GetTypeFromProgID("Shell.Application");
-					shell5 = (Shell32.IShellDispatch5)Activator.CreateInstance(shell5Type);
+					Shell32.IShellDispatch5 shell5 = (Shell32.IShellDispatch5)Activator.CreateInstance(shell5Type);
 					DirectoryInfo dirInfo = new DirectoryInfo(path);
 					// Needs a parent directory; a drive root has none, and the exception is
 					// swallowed below.
