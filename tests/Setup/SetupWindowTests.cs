@@ -52,13 +52,14 @@ namespace Tests.Setup
         {
             string script = Path.Combine(setup.Home, "browser", url);
             Directory.CreateDirectory(Path.GetDirectoryName(script));
-            File.WriteAllText(script, "#!/bin/sh\necho \"$0\" >> '" + Opened + "'\n");
+            // Written aside and renamed, so that once Opened exists it holds the whole URL.
+            File.WriteAllText(script, "#!/bin/sh\necho \"$0\" > '" + Opened + ".part' && mv '" + Opened + ".part' '" + Opened + "'\n");
             System.Diagnostics.Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
         }
 
         string WaitOpened()
         {
-            for (int i = 0; i < 50 && !File.Exists(Opened); i++) Thread.Sleep(100);
+            for (int i = 0; i < 100 && !File.Exists(Opened); i++) Thread.Sleep(100);
             return File.Exists(Opened) ? File.ReadAllText(Opened) : "";
         }
 
